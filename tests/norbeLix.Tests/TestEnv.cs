@@ -9,6 +9,11 @@ namespace norbeLix.Tests;
 /// </summary>
 public static class TestEnv
 {
+    /// <summary>
+    /// The host's UI thread with its MAUI dispatcher, shared by every test that builds views.
+    /// </summary>
+    public static readonly norbeLix.HeadlessHost.UiThread Ui = new();
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "norbelix-tests", Guid.NewGuid().ToString("N"));

@@ -25,7 +25,7 @@ public class UtilsTests
         Assert.Equal("two\nlines", rows[1]["display_id"]);
         Assert.False(rows[1].ContainsKey("note"));
         Assert.Equal(["unique_id"], rows[2].Keys);
-        Assert.Equal(["unique_id", "display_id", "note"], CsvUtil.ParseHeaders(lines));
+        Assert.Equal(["unique_id", "display_id", "note"], CsvUtil.ParseHeaders(lines)!);
     }
 
     [Fact]
