@@ -10,11 +10,9 @@ using norbeLix.Updater.Models;
 using norbeLix.UI.Extensions;
 using norbeLix.UI.Popups;
 using norbeLix.UI.Services;
-using norbeLix.UI.Views;
 using norbeLix.UI.Platforms.Windows;
 using System.Diagnostics;
 using System.Runtime.Versioning;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace norbeLix.UI;
 
@@ -49,30 +47,30 @@ public partial class MainPage : ContentPage
     {
         { EPipelineStep.None, "You should not be seeing this!" },
         { EPipelineStep.RccParsing, "RCC Parsing" },
-        { EPipelineStep.ProbeAnnotations, "Sample Annotation Generation" },
-        { EPipelineStep.PipelineFilePreparation, "Pipeline File Preparation" },
-        { EPipelineStep.FinalExecution, "Executing Pipeline..." },
-        { EPipelineStep.Failed, "You should not be seeing this!" },
+        { EPipelineStep.SampleAnnotation, "Sample Annotation Generation" },
+        { EPipelineStep.PreparePipeline, "Pipeline File Preparation" },
+        { EPipelineStep.Execute, "Executing Pipeline..." },
+        { EPipelineStep.Failure, "You should not be seeing this!" },
     };
 
     private static readonly Dictionary<EPipelineStep, string> _studyStepMessages = new()
     {
         { EPipelineStep.None, "You should not be seeing this!" },
         { EPipelineStep.RccParsing, "Study created. Click 'Continue Study Creation' to edit RCC annotations." },
-        { EPipelineStep.ProbeAnnotations, "RCC annotations configured. Click 'Continue Study Creation' to edit samples." },
-        { EPipelineStep.PipelineFilePreparation, "Pipeline file configured! Click 'Run Study' to run the study!" },
-        { EPipelineStep.FinalExecution, "..." },
-        { EPipelineStep.Failed, "Pipeline failed. You may open the study directory to see its current state OR click Cancel to start anew." }
+        { EPipelineStep.SampleAnnotation, "RCC annotations configured. Click 'Continue Study Creation' to edit samples." },
+        { EPipelineStep.PreparePipeline, "Pipeline file configured! Click 'Run Study' to run the study!" },
+        { EPipelineStep.Execute, "..." },
+        { EPipelineStep.Failure, "Pipeline failed. You may open the study directory to see its current state OR click Cancel to start anew." }
     };
 
     private static readonly Dictionary<EPipelineStep, EPipelineStep> _nextPipelineSteps = new()
     {
         { EPipelineStep.None, EPipelineStep.RccParsing },
-        { EPipelineStep.RccParsing, EPipelineStep.ProbeAnnotations },
-        { EPipelineStep.ProbeAnnotations, EPipelineStep.PipelineFilePreparation },
-        { EPipelineStep.PipelineFilePreparation, EPipelineStep.FinalExecution },
-        { EPipelineStep.FinalExecution, EPipelineStep.None },
-        { EPipelineStep.Failed, EPipelineStep.None }
+        { EPipelineStep.RccParsing, EPipelineStep.SampleAnnotation },
+        { EPipelineStep.SampleAnnotation, EPipelineStep.PreparePipeline },
+        { EPipelineStep.PreparePipeline, EPipelineStep.Execute },
+        { EPipelineStep.Execute, EPipelineStep.None },
+        { EPipelineStep.Failure, EPipelineStep.None }
     };
     #endregion Properties
     #region Lifecycle
@@ -586,9 +584,9 @@ public partial class MainPage : ContentPage
             picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
             picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Desktop;
 
-            if (options.FileTypes != null && options.FileTypes.Value.Value != null)
+            if (options.FileTypes?.Value != null)
             {
-                var csvFileTypes = options.FileTypes.Value.Value.First().Value;
+                var csvFileTypes = options.FileTypes.Value;
                 foreach (var fileType in csvFileTypes)
                 {
                     picker.FileTypeFilter.Add(fileType);
@@ -999,10 +997,10 @@ public partial class MainPage : ContentPage
                 OnDebugEditorClicked(sender, e, EPipelineStep.RccParsing);
                 break;
             case "Sample editor":
-                OnDebugEditorClicked(sender, e, EPipelineStep.ProbeAnnotations);
+                OnDebugEditorClicked(sender, e, EPipelineStep.SampleAnnotation);
                 break;
             case "Pipeline editor":
-                OnDebugEditorClicked(sender, e, EPipelineStep.PipelineFilePreparation);
+                OnDebugEditorClicked(sender, e, EPipelineStep.PreparePipeline);
                 break;
             case "Test updater popup":
                 await TestUpdaterPopup();
@@ -1180,13 +1178,13 @@ public partial class MainPage : ContentPage
                 case EPipelineStep.RccParsing:
                     await StartRccParsing();
                     break;
-                case EPipelineStep.ProbeAnnotations:
+                case EPipelineStep.SampleAnnotation:
                     await StartProbeAnnotations();
                     break;
-                case EPipelineStep.PipelineFilePreparation:
+                case EPipelineStep.PreparePipeline:
                     await StartPipelinePreparation();
                     break;
-                case EPipelineStep.FinalExecution:
+                case EPipelineStep.Execute:
                     await StartFinalExecution();
                     break;
                 default:
@@ -1346,7 +1344,7 @@ public partial class MainPage : ContentPage
     private void FailStudy(string error)
     {
         _isStudyRunning = false;
-        _currentPipelineStep = EPipelineStep.Failed;
+        _currentPipelineStep = EPipelineStep.Failure;
 
         ContinueStudyButton.IsVisible = false;
 
@@ -1383,7 +1381,7 @@ public partial class MainPage : ContentPage
         }
         else
         {
-            NewStudyLocation.Text = baseFolder + @"\" + newStudyName;
+            NewStudyLocation.Text = baseFolder + Path.DirectorySeparatorChar + newStudyName;
         }
 
         StudyNameRequiredMessage.IsVisible = string.IsNullOrEmpty(newStudyName);
@@ -1530,7 +1528,7 @@ public partial class MainPage : ContentPage
 
                     await MopupService.Instance.PushAsync(rccEditorPopup);
                     break;
-                case EPipelineStep.ProbeAnnotations:
+                case EPipelineStep.SampleAnnotation:
                     annotationEditorPopup = new AnnotationEditorPopup(fileItem.FullPath, _annotationDataService);
 
                     annotationEditorPopup.SaveCompleted += async () =>
@@ -1545,9 +1543,9 @@ public partial class MainPage : ContentPage
 
                     await MopupService.Instance.PushAsync(annotationEditorPopup);
                     break;
-                case EPipelineStep.PipelineFilePreparation:
+                case EPipelineStep.PreparePipeline:
                     pipelineEditorPopup = new PipelineEditorPopup(fileItem.FullPath,
-                        _pipeline.GetStepArtifact(EPipelineStep.ProbeAnnotations)?.FullPath,
+                        _pipeline.GetStepArtifact(EPipelineStep.SampleAnnotation)?.FullPath,
                         _pipeline.GetStepArtifact(EPipelineStep.RccParsing)?.FullPath);
 
                     pipelineEditorPopup.SaveCompleted += async () =>
@@ -1563,7 +1561,7 @@ public partial class MainPage : ContentPage
 
                     await MopupService.Instance.PushAsync(pipelineEditorPopup);
                     break;
-                case EPipelineStep.FinalExecution:
+                case EPipelineStep.Execute:
                     await DisplayAlert("Error", "This step does not have an editable artifact.", "OK");
                     break;
                 default:
@@ -1619,10 +1617,10 @@ public partial class MainPage : ContentPage
 
                     switch (action)
                     {
-                        case EUpdateAction.Updated:
+                        case EUpdateAction.UpdateNow:
                             Application.Current?.Quit();
                             break;
-                        case EUpdateAction.IgnoreUpdate:
+                        case EUpdateAction.Ignore:
                             RegistryUtil.SetIgnoredUpdateVersion(updateInfo.Version);
                             break;
                     }
@@ -1654,7 +1652,7 @@ public partial class MainPage : ContentPage
                 "Update Now",
                 "Later");
 
-            return result ? EUpdateAction.StartUpdate : EUpdateAction.UserCancelled;
+            return result ? EUpdateAction.UpdateNow : EUpdateAction.RemindMeLater;
         }
     }
     #endregion Update Dialog

@@ -28,7 +28,7 @@ public static class MauiProgram
         // Applied to every ScrollView through the shared handler mapper, so it must be registered
         // before Build creates any view. The key "ScrollBarVisibility" matches the built-in
         // mapping, so this runs after it and wins over per-view settings.
-        _ = Microsoft.Maui.Handlers.ScrollViewHandler.Mapper.AppendToMapping("ScrollBarVisibility", (handler, view) =>
+        Microsoft.Maui.Handlers.ScrollViewHandler.Mapper.AppendToMapping("ScrollBarVisibility", (handler, view) =>
         {
             // Only the WinUI ScrollViewer is handled; other platform views are left as they are.
             if (handler.PlatformView is Microsoft.UI.Xaml.Controls.ScrollViewer sv)

@@ -1,6 +1,6 @@
 using System;
 using norbeLix.UI.Extensions;
-using CommunityToolkit.Maui.Behaviors;
+using norbeLix.UI.Services;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls.Shapes;
 using System.Collections.Generic;

@@ -55,6 +55,43 @@ public partial class PipelineEditorPopup : PopupPage
     public event Func<Task> SaveCompleted;
     public event Func<Task> Closed;
 
+    public PipelineEditorPopup(string filePath, string? sampleAnnotationFilePath, string? rccAnnotationFilePath)
+    {
+        InitializeComponent();
+
+        CloseWhenBackgroundIsClicked = false;
+        _filePath = filePath;
+        _isInitializing = true;
+        _sampleSubsetColumns = [];
+        _analyteTypes = [];
+        _loadRccOptions = [];
+        _columnWidths = [];
+        AnnotationData = [];
+
+        var isDarkTheme = Application.Current?.RequestedTheme == AppTheme.Dark;
+        Color ThemeColor(string lightKey, string darkKey) =>
+            Application.Current?.Resources.TryGetValue(isDarkTheme ? darkKey : lightKey, out var value) == true ? (Color)value : Colors.Gray;
+        _textColor = ThemeColor("Black", "White");
+        _headerTextColor = ThemeColor("MainTextGray", "White");
+        _rowBackgroundColor = ThemeColor("BackgroundGray", "DarkBackgroundGray");
+        _borderColor = ThemeColor("Border", "DarkBorder");
+
+        // Both annotation files decide the dropdowns' choices and read-only columns, so they are
+        // read before the header and rows are built.
+        ParseSampleAnnotationFile(sampleAnnotationFilePath);
+        ParseRccAnnotationFile(rccAnnotationFilePath);
+
+        _clipboardService = new GridClipboardService(HeaderGrid);
+        CalculateColumnWidths();
+        InitializeGrid(HeaderGrid, _columnWidths, _isColumnReadOnly, _isColumnResizeable, OnInitializationComplete);
+        InitializeHeaderGrid();
+        HeaderGrid.SelectionChanged += OnSelectionChanged;
+        HeaderGrid.CellValueChanged += OnCellValueChanged;
+        HeaderGrid.HeaderClicked += OnHeaderClicked;
+        LoadCsv(filePath);
+        SetupServices();
+    }
+
     #region File I/O
 
     private void ParseSampleAnnotationFile(string sampleAnnotationFilePath)

@@ -68,7 +68,7 @@ public partial class UpdaterPopup
 
     private void OnSkipClicked(object sender, EventArgs e)
     {
-        _tcs.TrySetResult(EUpdateAction.Skip);
+        _tcs.TrySetResult(EUpdateAction.RemindMeLater);
         ClosePopup();
     }
 
@@ -142,7 +142,7 @@ public partial class UpdaterPopup
                     // Install the update
                     _updateService.InstallUpdate(filePath);
 
-                    _tcs.TrySetResult(EUpdateAction.Update);
+                    _tcs.TrySetResult(EUpdateAction.UpdateNow);
                     ClosePopup();
                 }
                 else if (_downloadCancellationToken.Token.IsCancellationRequested)

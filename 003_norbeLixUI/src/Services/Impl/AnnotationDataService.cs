@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using norbeLix.BL.Models;
 using norbeLix.BL.Utils;
