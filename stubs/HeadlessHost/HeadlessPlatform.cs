@@ -81,6 +81,9 @@ public sealed class HeadlessPlatform
         App.Handler = appHandler;
 
         Window = (Microsoft.Maui.Controls.Window)((IApplication)App).CreateWindow(new ActivationState(MauiContext));
+        // The size a desktop window opens with.
+        Window.Width = 1280;
+        Window.Height = 800;
         var windowHandler = new HostWindowHandler();
         windowHandler.SetMauiContext(MauiContext);
         Window.Handler = windowHandler;
