@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using norbeLix.Updater;
 using norbeLix.Updater.Models;
 
@@ -10,63 +9,45 @@ namespace norbeLix.Tests.BL;
 /// </summary>
 public class UpdateServiceTests : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly LoopbackServer _server;
     private readonly string _address;
     private readonly byte[] _installer = new byte[300_000];
     private readonly SemaphoreSlim _release = new(0);
 
     public UpdateServiceTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(_address);
-        _listener.Start();
-        _ = Task.Run(Serve);
+        _server = new LoopbackServer(Serve);
+        _address = _server.Address;
         Environment.SetEnvironmentVariable("NORBELIX_UPDATE_URL", _address + "latest.json");
     }
 
-    private async Task Serve()
+    private async Task Serve(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        var response = context.Response;
+        switch (context.Request.Url!.AbsolutePath)
         {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); } catch (Exception) { return; }
-            var response = context.Response;
-            try
-            {
-                switch (context.Request.Url!.AbsolutePath)
-                {
-                    case "/latest.json":
-                        var manifest = await File.ReadAllBytesAsync(Path.Combine(TestEnv.RepoRoot, "stubs", "UpdateServer", "latest.json"));
-                        await response.OutputStream.WriteAsync(manifest);
-                        break;
-                    case "/norbeLix-2.0.0-setup.exe":
-                        response.ContentLength64 = _installer.Length;
-                        await response.OutputStream.WriteAsync(_installer.AsMemory(0, 100_000));
-                        await response.OutputStream.FlushAsync();
-                        // The rest comes once the test lets it, so a cancel can land mid-download.
-                        await _release.WaitAsync(TimeSpan.FromSeconds(10));
-                        await response.OutputStream.WriteAsync(_installer.AsMemory(100_000));
-                        break;
-                    default:
-                        response.StatusCode = 404;
-                        break;
-                }
-                response.Close();
-            }
-            catch (Exception)
-            {
-                response.Abort();
-            }
+            case "/latest.json":
+                var manifest = await File.ReadAllBytesAsync(Path.Combine(TestEnv.RepoRoot, "stubs", "UpdateServer", "latest.json"));
+                await response.OutputStream.WriteAsync(manifest);
+                break;
+            case "/norbeLix-2.0.0-setup.exe":
+                response.ContentLength64 = _installer.Length;
+                await response.OutputStream.WriteAsync(_installer.AsMemory(0, 100_000));
+                await response.OutputStream.FlushAsync();
+                // The rest comes once the test lets it, so a cancel can land mid-download.
+                await _release.WaitAsync(TimeSpan.FromSeconds(10));
+                await response.OutputStream.WriteAsync(_installer.AsMemory(100_000));
+                break;
+            default:
+                response.StatusCode = 404;
+                break;
         }
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("NORBELIX_UPDATE_URL", null);
-        _listener.Close();
+        _server.Dispose();
     }
 
     [Fact]
