@@ -483,9 +483,8 @@ public partial class PipelineEditorPopup : PopupPage
     {
         try
         {
-            // The header row is the column-name list itself, so each saved row is appended to this
-            // field; a second save in the same popup instance writes the earlier rows again.
-            var lines = _columnNames;
+            // The header row joins the column names.
+            var lines = new List<string> { string.Join(",", _columnNames) };
 
             foreach (var row in AnnotationData)
             {
