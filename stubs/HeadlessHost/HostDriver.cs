@@ -1,6 +1,6 @@
 // Part of the headless host: shows the topmost page or popup in text and acts on its controls as a
-// person would (click, type, tap, drop), finding a control by x:Name, text, ClassId or AutomationId,
-// with "#N" for the Nth of several.
+// person would (click, type, tap, drop), finding a control by x:Name, text, ClassId, AutomationId or
+// type name, with "#N" for the Nth of several.
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui.Controls.Internals;
@@ -192,7 +192,7 @@ public sealed class HostDriver(HeadlessPlatform platform)
             target = target[..hash];
         }
         return Descendants(platform.TopPage).Where(IsShown).Where(e =>
-                e.StyleId == target || e.ClassId == target || e.AutomationId == target ||
+                e.StyleId == target || e.ClassId == target || e.AutomationId == target || e.GetType().Name == target ||
                 (e is Button b && b.Text == target) || (e is Label l && l.Text == target) ||
                 (e is Entry en && en.Placeholder == target) || (e is RadioButton r && Equals(r.Content, target)))
             .Skip(nth - 1).FirstOrDefault();
