@@ -10,7 +10,8 @@ namespace norbeLix.HeadlessHost;
 public sealed class HostDriver(HeadlessPlatform platform)
 {
     public static readonly string Help =
-        "commands: show | click NAME | type NAME TEXT | tap NAME | select NAME ITEM | drop PATH... | wait TEXT [SECONDS] | quit";
+        "commands: show | click NAME | type NAME TEXT | tap NAME | select NAME ITEM | drop PATH... | wait TEXT [SECONDS] | " +
+        "web click|dblclick SELECTOR | web type SELECTOR TEXT | web press KEY | web shot PATH | quit";
 
     /// <summary>
     /// Runs one command on the UI thread and returns what it prints.
@@ -30,6 +31,7 @@ public sealed class HostDriver(HeadlessPlatform platform)
             "select" => platform.Ui.Invoke(() => Task.FromResult(Select(rest))),
             "drop" => platform.Ui.Invoke(() => Drop(rest)),
             "wait" => Wait(rest),
+            "web" => Web(rest),
             _ => $"unknown command '{parts[0]}'. {Help}"
         };
         Settle();
@@ -68,7 +70,7 @@ public sealed class HostDriver(HeadlessPlatform platform)
                 RadioButton r => $"radio {name}({(r.IsChecked ? "o" : " ")}) {r.Content}",
                 Picker p => $"picker {name}\"{p.SelectedItem}\" of {string.Join("|", p.Items)}{(p.IsEnabled ? "" : " (disabled)")}",
                 ProgressBar p => $"progress {name}{p.Progress:P0}",
-                _ when element.GetType().Name == "BlazorWebView" => $"webview {name}",
+                Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView web => $"webview {name}\n    {WebText(web).Replace("\n", "\n    ")}",
                 _ => null
             };
             if (line != null)
@@ -77,6 +79,51 @@ public sealed class HostDriver(HeadlessPlatform platform)
         if (platform.Console.PendingQuestion is { } question)
             text.AppendLine($"question: {question}");
         return text.ToString();
+    }
+
+    /// <summary>
+    /// What the web view's page shows, as text.
+    /// </summary>
+    private static string WebText(Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView web)
+    {
+        if (!web.Started.IsCompletedSuccessfully)
+            return web.Started.IsFaulted ? $"(failed: {web.Started.Exception!.InnerException!.Message})" : "(starting)";
+        return Task.Run(() => web.Started.Result.EvaluateAsync<string>("""
+            () => {
+                const table = document.querySelector(".tabulator");
+                if (!table) return document.querySelector("#app").innerText;
+                const cells = parent => [...parent.querySelectorAll(".tabulator-cell")].map(c => c.innerText).join(" | ");
+                const header = [...table.querySelectorAll(".tabulator-col-title")].map(c => c.innerText).join(" | ");
+                const rows = [...table.querySelectorAll(".tabulator-row")].map(cells);
+                const status = [...document.querySelectorAll(".status-message")].map(s => "status: " + s.innerText);
+                return [header, ...rows, ...status].join("\n");
+            }
+            """)).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// web click|dblclick SELECTOR, web type SELECTOR TEXT, web press KEY, web shot PATH: acts in the
+    /// shown popup's web view page.
+    /// </summary>
+    private string Web(string args)
+    {
+        var web = platform.Ui.Invoke(() => Task.FromResult(Descendants(platform.TopPage)
+            .OfType<Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView>().FirstOrDefault()));
+        if (web == null)
+            return "no web view shown";
+        var parts = args.Split(' ', 3);
+        var page = web.Started.WaitAsync(TimeSpan.FromSeconds(60)).GetAwaiter().GetResult();
+        Task action = parts[0] switch
+        {
+            "click" => page.Locator(parts[1]).First.ClickAsync(),
+            "dblclick" => page.Locator(parts[1]).First.DblClickAsync(),
+            "type" => page.Locator(parts[1]).First.PressSequentiallyAsync(parts.Length > 2 ? parts[2] : ""),
+            "press" => page.Keyboard.PressAsync(parts[1]),
+            "shot" => page.ScreenshotAsync(new() { Path = parts[1] }),
+            _ => Task.FromException(new ArgumentException($"unknown web command '{parts[0]}'"))
+        };
+        action.GetAwaiter().GetResult();
+        return "";
     }
 
     private string Click(string target)

@@ -10,7 +10,10 @@ driver.Settle();
 console.Say(HostDriver.Help);
 console.Say(driver.Execute("show"));
 
-while (!platform.QuitRequested && Console.ReadLine() is { } line)
+// Standard input is read through a reader of its own: Playwright, which the editors' web view
+// starts, takes lines from Console.In.
+using var input = new StreamReader(Console.OpenStandardInput());
+while (!platform.QuitRequested && input.ReadLine() is { } line)
 {
     Console.WriteLine($"> {line}");
     if (console.Answer(line))

@@ -79,6 +79,8 @@ namespace Mopups.Services
             if (!_popupStack.Remove(page))
                 throw new InvalidOperationException("The page is not in the popup stack.");
             page.SendDisappearing();
+            // A removed popup leaves the window.
+            page.Parent = null;
             Popped?.Invoke(this, page);
             return Task.CompletedTask;
         }

@@ -1,0 +1,193 @@
+// Tabulator tables for the editor components. Every function takes the table element's id and
+// returns { Success, Message } plus what it reads (Data, Column), the shapes the components parse.
+// Cells are not edited in place: values change by pasting into a selected range, by clearing a
+// selected range (Delete or Backspace) and through the list editor of "list" columns.
+
+const tables = new Map();
+
+function ok(extra) {
+    return Object.assign({ Success: true }, extra);
+}
+
+function fail(message) {
+    return { Success: false, Message: message };
+}
+
+function tableOf(elementId) {
+    return tables.get(elementId)?.table;
+}
+
+// A column's cells take pasted and cleared values when the component marks it selectable
+// (sample annotation) or click-selectable (RCC annotation).
+function isWritable(column) {
+    const definition = column.getDefinition();
+    return definition.writable === true;
+}
+
+function toColumn(definition) {
+    const isList = definition.editor === "list";
+    return {
+        title: definition.title,
+        field: definition.field,
+        headerSort: false,
+        headerTooltip: definition.tooltip || false,
+        tooltip: definition.placeholder || definition.tooltip || false,
+        writable: definition.clickSelects === true || definition.selectable === true,
+        editable: isList,
+        editor: isList ? "list" : false,
+        editorParams: isList ? { values: definition.editorParams?.values || ["TRUE", "FALSE"] } : undefined,
+        cssClass: isList ? "dropdown-cell" : undefined
+    };
+}
+
+function selectedRange(table) {
+    const ranges = table.getRanges();
+    return ranges.length > 0 ? ranges[0] : null;
+}
+
+export function initializeTabulator(elementId, options) {
+    try {
+        tables.get(elementId)?.table.destroy();
+        const element = document.getElementById(elementId);
+        if (!element) {
+            return fail(`No element with id ${elementId}`);
+        }
+        const clearCells = options.selectableRangeClearCells === true;
+        const table = new Tabulator(element, {
+            data: options.data,
+            columns: options.columns.map(toColumn),
+            layout: options.layout || "fitColumns",
+            height: options.height || "100%",
+            placeholder: options.placeholder,
+            movableColumns: false,
+            selectableRows: false,
+            selectableRange: true,
+            selectableRangeColumns: options.selectableRangeColumns === true,
+            selectableRangeRows: options.selectableRangeRows === true,
+            selectableRangeClearCells: false,
+            clipboard: "copy",
+            clipboardCopyRowRange: "range",
+            clipboardCopyConfig: options.clipboardCopyConfig,
+            clipboardCopyStyled: false,
+            editTriggerEvent: "click",
+            columnDefaults: { headerSort: false, resizable: true }
+        });
+        tables.set(elementId, { table });
+
+        element.addEventListener("keydown", event => {
+            if ((event.key === "Delete" || event.key === "Backspace") && clearCells) {
+                event.preventDefault();
+                clearSelectedCells(table);
+            }
+        });
+
+        return new Promise(resolve => table.on("tableBuilt", () => resolve(ok())));
+    } catch (error) {
+        return fail(error.message);
+    }
+}
+
+function clearSelectedCells(table) {
+    for (const range of table.getRanges()) {
+        for (const row of range.getStructuredCells()) {
+            for (const cell of row) {
+                if (isWritable(cell.getColumn())) {
+                    cell.setValue("");
+                }
+            }
+        }
+    }
+}
+
+export function getTabulatorData(elementId) {
+    const table = tableOf(elementId);
+    return table ? ok({ Data: table.getData() }) : fail("Table not initialized");
+}
+
+export function selectAllTabulatorData(elementId) {
+    const table = tableOf(elementId);
+    if (!table) {
+        return fail("Table not initialized");
+    }
+    const rows = table.getRows();
+    const columns = table.getColumns();
+    if (rows.length === 0 || columns.length === 0) {
+        return fail("No data to select");
+    }
+    table.getRanges().forEach(range => range.remove());
+    table.addRange(rows[0].getCells()[0], rows[rows.length - 1].getCells()[columns.length - 1]);
+    return ok();
+}
+
+export function clearTabulatorSelection(elementId) {
+    const table = tableOf(elementId);
+    if (!table) {
+        return fail("Table not initialized");
+    }
+    table.getRanges().forEach(range => range.remove());
+    return ok();
+}
+
+// The selected cells as tab-separated lines, one per row.
+export function copyTabulatorSelection(elementId) {
+    const table = tableOf(elementId);
+    if (!table) {
+        return fail("Table not initialized");
+    }
+    const range = selectedRange(table);
+    if (!range || range.getCells().length === 0) {
+        return fail("Select cells to copy");
+    }
+    const text = range.getStructuredCells()
+        .map(row => row.map(cell => cell.getValue() ?? "").join("\t"))
+        .join("\n");
+    return ok({ Data: text });
+}
+
+// Pastes tab-separated lines from the selection's top-left cell on; a single value fills the whole
+// selection. Cells of read-only columns and past the table's edge are left as they are.
+export function pasteTabulatorData(elementId, clipboardData) {
+    const table = tableOf(elementId);
+    if (!table) {
+        return fail("Table not initialized");
+    }
+    const range = selectedRange(table);
+    if (!range) {
+        return fail("Select the cells to paste into");
+    }
+    const values = clipboardData.replace(/\r?\n$/, "").split(/\r?\n/).map(line => line.split("\t"));
+    const rows = table.getRows();
+    const columns = table.getColumns();
+    const top = range.getTopEdge();
+    const left = range.getLeftEdge();
+    const single = values.length === 1 && values[0].length === 1;
+    const height = single ? range.getBottomEdge() - top + 1 : values.length;
+    let written = 0;
+    for (let r = 0; r < height && top + r < rows.length; r++) {
+        const line = single ? null : values[r];
+        const width = single ? range.getRightEdge() - left + 1 : line.length;
+        for (let c = 0; c < width && left + c < columns.length; c++) {
+            const column = columns[left + c];
+            if (isWritable(column)) {
+                rows[top + r].getCell(column).setValue(single ? values[0][0] : line[c]);
+                written++;
+            }
+        }
+    }
+    return written > 0 ? ok() : fail("The selected cells cannot be changed");
+}
+
+// The first column of the selection.
+export function getSelectedColumn(elementId) {
+    const table = tableOf(elementId);
+    if (!table) {
+        return fail("Table not initialized");
+    }
+    const range = selectedRange(table);
+    const column = range?.getColumns()[0];
+    if (!column) {
+        return fail("No column selected");
+    }
+    const definition = column.getDefinition();
+    return ok({ Column: { Field: definition.field, Title: definition.title, Editable: definition.writable === true } });
+}
