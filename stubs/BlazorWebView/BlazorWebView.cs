@@ -61,8 +61,8 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 var contentRoot = Path.GetDirectoryName(hostPage)!;
                 var page = await (await Browser()).NewPageAsync();
 
-                _manager = new ChromiumWebViewManager(page, services, AppBaseUri, new PhysicalFileProvider(contentRoot),
-                    Path.GetRelativePath(contentRoot, hostPage));
+                _manager = new ChromiumWebViewManager(page, services, new UiThreadDispatcher(Dispatcher), AppBaseUri,
+                    new PhysicalFileProvider(contentRoot), Path.GetRelativePath(contentRoot, hostPage));
                 await _manager.AttachAsync();
                 foreach (var component in RootComponents)
                     await _manager.Dispatcher.InvokeAsync(() => _manager.AddRootComponentAsync(component.ComponentType!, component.Selector!, ParameterView.Empty));
@@ -109,8 +109,9 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
     /// A WebViewManager whose web view is a Chromium page: requests under the app's base address are
     /// answered from the app's content, and messages pass through window.external as in a web view.
     /// </summary>
-    internal sealed class ChromiumWebViewManager(IPage page, IServiceProvider services, Uri appBaseUri, IFileProvider fileProvider, string hostPage)
-        : WebViewManager(services, Dispatcher.CreateDefault(), appBaseUri, fileProvider, new JSComponentConfigurationStore(), hostPage)
+    internal sealed class ChromiumWebViewManager(IPage page, IServiceProvider services, Dispatcher dispatcher, Uri appBaseUri,
+        IFileProvider fileProvider, string hostPage)
+        : WebViewManager(services, dispatcher, appBaseUri, fileProvider, new JSComponentConfigurationStore(), hostPage)
     {
         private readonly SemaphoreSlim _sendLock = new(1, 1);
 
@@ -162,6 +163,35 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
         {
             await base.DisposeAsyncCore();
             await page.CloseAsync();
+        }
+    }
+}
+
+namespace Microsoft.AspNetCore.Components.WebView.Maui
+{
+    /// <summary>
+    /// The components render on the app's UI thread, as in a web view.
+    /// </summary>
+    internal sealed class UiThreadDispatcher(IDispatcher dispatcher) : Microsoft.AspNetCore.Components.Dispatcher
+    {
+        public override bool CheckAccess() => !dispatcher.IsDispatchRequired;
+
+        public override Task InvokeAsync(Action workItem) =>
+            CheckAccess() ? Run(workItem) : dispatcher.DispatchAsync(workItem);
+
+        public override Task InvokeAsync(Func<Task> workItem) =>
+            CheckAccess() ? workItem() : dispatcher.DispatchAsync(workItem);
+
+        public override Task<TResult> InvokeAsync<TResult>(Func<TResult> workItem) =>
+            CheckAccess() ? Task.FromResult(workItem()) : dispatcher.DispatchAsync(workItem);
+
+        public override Task<TResult> InvokeAsync<TResult>(Func<Task<TResult>> workItem) =>
+            CheckAccess() ? workItem() : dispatcher.DispatchAsync(workItem);
+
+        private static Task Run(Action workItem)
+        {
+            workItem();
+            return Task.CompletedTask;
         }
     }
 }

@@ -22,7 +22,7 @@ public class AlertSubscription : DispatchProxy
         switch (targetMethod!.Name)
         {
             case "OnAlertRequested":
-                Ask($"[alert] {arguments.Title}: {arguments.Message} [{arguments.Accept}{(arguments.Cancel == null ? "" : "/" + arguments.Cancel)}]",
+                Ask($"[alert] {arguments.Title}: {arguments.Message} [{string.Join("/", new[] { (string)arguments.Accept, (string)arguments.Cancel }.Where(b => b != null))}]",
                     answer => arguments.SetResult(arguments.Cancel == null || string.Equals(answer, (string)arguments.Accept, StringComparison.OrdinalIgnoreCase)));
                 break;
             case "OnActionSheetRequested":

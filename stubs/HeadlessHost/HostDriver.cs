@@ -11,7 +11,7 @@ public sealed class HostDriver(HeadlessPlatform platform)
 {
     public static readonly string Help =
         "commands: show | click NAME | type NAME TEXT | tap NAME | select NAME ITEM | drop PATH... | wait TEXT [SECONDS] | " +
-        "web click|dblclick SELECTOR | web type SELECTOR TEXT | web press KEY | web shot PATH | quit";
+        "web click|dblclick SELECTOR | web type TEXT | web press KEY | web shot PATH | quit";
 
     /// <summary>
     /// Runs one command on the UI thread and returns what it prints.
@@ -88,7 +88,19 @@ public sealed class HostDriver(HeadlessPlatform platform)
     {
         if (!web.Started.IsCompletedSuccessfully)
             return web.Started.IsFaulted ? $"(failed: {web.Started.Exception!.InnerException!.Message})" : "(starting)";
-        return Task.Run(() => web.Started.Result.EvaluateAsync<string>("""
+        try
+        {
+            return WebPageText(web.Started.Result);
+        }
+        catch (Exception)
+        {
+            return "(loading)";
+        }
+    }
+
+    private static string WebPageText(Microsoft.Playwright.IPage page)
+    {
+        return Task.Run(() => page.EvaluateAsync<string>("""
             () => {
                 const table = document.querySelector(".tabulator");
                 if (!table) return document.querySelector("#app").innerText;
@@ -102,8 +114,8 @@ public sealed class HostDriver(HeadlessPlatform platform)
     }
 
     /// <summary>
-    /// web click|dblclick SELECTOR, web type SELECTOR TEXT, web press KEY, web shot PATH: acts in the
-    /// shown popup's web view page.
+    /// web click|dblclick SELECTOR, web type TEXT (into the focused element), web press KEY, web shot PATH:
+    /// acts in the shown popup's web view page.
     /// </summary>
     private string Web(string args)
     {
@@ -111,19 +123,27 @@ public sealed class HostDriver(HeadlessPlatform platform)
             .OfType<Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView>().FirstOrDefault()));
         if (web == null)
             return "no web view shown";
-        var parts = args.Split(' ', 3);
-        var page = web.Started.WaitAsync(TimeSpan.FromSeconds(60)).GetAwaiter().GetResult();
-        Task action = parts[0] switch
+        var parts = args.Split(' ', 2);
+        var rest = parts.Length > 1 ? parts[1] : "";
+        try
         {
-            "click" => page.Locator(parts[1]).First.ClickAsync(),
-            "dblclick" => page.Locator(parts[1]).First.DblClickAsync(),
-            "type" => page.Locator(parts[1]).First.PressSequentiallyAsync(parts.Length > 2 ? parts[2] : ""),
-            "press" => page.Keyboard.PressAsync(parts[1]),
-            "shot" => page.ScreenshotAsync(new() { Path = parts[1] }),
-            _ => Task.FromException(new ArgumentException($"unknown web command '{parts[0]}'"))
-        };
-        action.GetAwaiter().GetResult();
-        return "";
+            var page = web.Started.WaitAsync(TimeSpan.FromSeconds(60)).GetAwaiter().GetResult();
+            Task action = parts[0] switch
+            {
+                "click" => page.Locator(rest).First.ClickAsync(new() { Timeout = 10000 }),
+                "dblclick" => page.Locator(rest).First.DblClickAsync(new() { Timeout = 10000 }),
+                "type" => page.Keyboard.TypeAsync(rest),
+                "press" => page.Keyboard.PressAsync(rest),
+                "shot" => page.ScreenshotAsync(new() { Path = rest }),
+                _ => Task.FromException(new ArgumentException($"unknown web command '{parts[0]}'"))
+            };
+            action.GetAwaiter().GetResult();
+            return "";
+        }
+        catch (Exception ex)
+        {
+            return $"web {parts[0]} failed: {ex.Message.Split('\n')[0]}";
+        }
     }
 
     private string Click(string target)

@@ -19,9 +19,8 @@ function tableOf(elementId) {
 
 // A column's cells take pasted and cleared values when the component marks it selectable
 // (sample annotation) or click-selectable (RCC annotation).
-function isWritable(column) {
-    const definition = column.getDefinition();
-    return definition.writable === true;
+function isWritable(table, column) {
+    return tables.get(table.element.id)?.writable.has(column.getField()) === true;
 }
 
 function toColumn(definition) {
@@ -32,7 +31,6 @@ function toColumn(definition) {
         headerSort: false,
         headerTooltip: definition.tooltip || false,
         tooltip: definition.placeholder || definition.tooltip || false,
-        writable: definition.clickSelects === true || definition.selectable === true,
         editable: isList,
         editor: isList ? "list" : false,
         editorParams: isList ? { values: definition.editorParams?.values || ["TRUE", "FALSE"] } : undefined,
@@ -45,9 +43,14 @@ function selectedRange(table) {
     return ranges.length > 0 ? ranges[0] : null;
 }
 
-export function initializeTabulator(elementId, options) {
+// A table being built is only replaced once it is built, or its late build would draw over the new one.
+export async function initializeTabulator(elementId, options) {
     try {
-        tables.get(elementId)?.table.destroy();
+        const existing = tables.get(elementId);
+        if (existing) {
+            await existing.built;
+            existing.table.destroy();
+        }
         const element = document.getElementById(elementId);
         if (!element) {
             return fail(`No element with id ${elementId}`);
@@ -72,7 +75,11 @@ export function initializeTabulator(elementId, options) {
             editTriggerEvent: "click",
             columnDefaults: { headerSort: false, resizable: true }
         });
-        tables.set(elementId, { table });
+        const writable = new Set(options.columns
+            .filter(column => column.clickSelects === true || column.selectable === true)
+            .map(column => column.field));
+        const built = new Promise(resolve => table.on("tableBuilt", resolve));
+        tables.set(elementId, { table, writable, built });
 
         element.addEventListener("keydown", event => {
             if ((event.key === "Delete" || event.key === "Backspace") && clearCells) {
@@ -81,7 +88,8 @@ export function initializeTabulator(elementId, options) {
             }
         });
 
-        return new Promise(resolve => table.on("tableBuilt", () => resolve(ok())));
+        await built;
+        return ok();
     } catch (error) {
         return fail(error.message);
     }
@@ -91,7 +99,7 @@ function clearSelectedCells(table) {
     for (const range of table.getRanges()) {
         for (const row of range.getStructuredCells()) {
             for (const cell of row) {
-                if (isWritable(cell.getColumn())) {
+                if (isWritable(table, cell.getColumn())) {
                     cell.setValue("");
                 }
             }
@@ -168,7 +176,7 @@ export function pasteTabulatorData(elementId, clipboardData) {
         const width = single ? range.getRightEdge() - left + 1 : line.length;
         for (let c = 0; c < width && left + c < columns.length; c++) {
             const column = columns[left + c];
-            if (isWritable(column)) {
+            if (isWritable(table, column)) {
                 rows[top + r].getCell(column).setValue(single ? values[0][0] : line[c]);
                 written++;
             }
@@ -188,6 +196,5 @@ export function getSelectedColumn(elementId) {
     if (!column) {
         return fail("No column selected");
     }
-    const definition = column.getDefinition();
-    return ok({ Column: { Field: definition.field, Title: definition.title, Editable: definition.writable === true } });
+    return ok({ Column: { Field: column.getField(), Title: column.getDefinition().title, Editable: isWritable(table, column) } });
 }
