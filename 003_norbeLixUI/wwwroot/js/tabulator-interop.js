@@ -13,8 +13,14 @@ function fail(message) {
     return { Success: false, Message: message };
 }
 
-function tableOf(elementId) {
-    return tables.get(elementId)?.table;
+// The table once it is built and its selection restored.
+async function tableOf(elementId) {
+    const entry = tables.get(elementId);
+    if (!entry) {
+        return undefined;
+    }
+    await entry.ready;
+    return entry.table;
 }
 
 // A column's cells take pasted and cleared values when the component marks it selectable
@@ -38,17 +44,25 @@ function toColumn(definition) {
     };
 }
 
+// The newest range that covers cells; Tabulator keeps an empty one from its first focus.
 function selectedRange(table) {
-    const ranges = table.getRanges();
-    return ranges.length > 0 ? ranges[0] : null;
+    return table.getRanges()
+        .filter(range => Number.isInteger(range.getTopEdge()) && Number.isInteger(range.getLeftEdge()))
+        .at(-1) ?? null;
 }
 
-// A table being built is only replaced once it is built, or its late build would draw over the new one.
+// A table being built is only replaced once it is ready, or its late build would draw over the new one.
+// The components rebuild the table whenever their data changes, so the selection is carried over.
 export async function initializeTabulator(elementId, options) {
     try {
         const existing = tables.get(elementId);
+        let selection = null;
         if (existing) {
-            await existing.built;
+            await existing.ready;
+            const range = selectedRange(existing.table);
+            if (range) {
+                selection = [range.getTopEdge(), range.getLeftEdge(), range.getBottomEdge(), range.getRightEdge()];
+            }
             existing.table.destroy();
         }
         const element = document.getElementById(elementId);
@@ -79,7 +93,14 @@ export async function initializeTabulator(elementId, options) {
             .filter(column => column.clickSelects === true || column.selectable === true)
             .map(column => column.field));
         const built = new Promise(resolve => table.on("tableBuilt", resolve));
-        tables.set(elementId, { table, writable, built });
+        const ready = built.then(async () => {
+            if (selection) {
+                restoreSelection(table, selection);
+                // A range takes its bounds on the next tick.
+                await new Promise(resolve => setTimeout(resolve));
+            }
+        });
+        tables.set(elementId, { table, writable, built, ready });
 
         element.addEventListener("keydown", event => {
             if ((event.key === "Delete" || event.key === "Backspace") && clearCells) {
@@ -88,11 +109,21 @@ export async function initializeTabulator(elementId, options) {
             }
         });
 
-        await built;
+        await ready;
         return ok();
     } catch (error) {
         return fail(error.message);
     }
+}
+
+function restoreSelection(table, [top, left, bottom, right]) {
+    const rows = table.getRows();
+    const columnCount = table.getColumns().length;
+    if (top < 0 || left < 0 || bottom >= rows.length || right >= columnCount) {
+        return;
+    }
+    table.getRanges().forEach(range => range.remove());
+    table.addRange(rows[top].getCells()[left], rows[bottom].getCells()[right]);
 }
 
 function clearSelectedCells(table) {
@@ -107,13 +138,13 @@ function clearSelectedCells(table) {
     }
 }
 
-export function getTabulatorData(elementId) {
-    const table = tableOf(elementId);
+export async function getTabulatorData(elementId) {
+    const table = await tableOf(elementId);
     return table ? ok({ Data: table.getData() }) : fail("Table not initialized");
 }
 
-export function selectAllTabulatorData(elementId) {
-    const table = tableOf(elementId);
+export async function selectAllTabulatorData(elementId) {
+    const table = await tableOf(elementId);
     if (!table) {
         return fail("Table not initialized");
     }
@@ -127,8 +158,8 @@ export function selectAllTabulatorData(elementId) {
     return ok();
 }
 
-export function clearTabulatorSelection(elementId) {
-    const table = tableOf(elementId);
+export async function clearTabulatorSelection(elementId) {
+    const table = await tableOf(elementId);
     if (!table) {
         return fail("Table not initialized");
     }
@@ -137,8 +168,8 @@ export function clearTabulatorSelection(elementId) {
 }
 
 // The selected cells as tab-separated lines, one per row.
-export function copyTabulatorSelection(elementId) {
-    const table = tableOf(elementId);
+export async function copyTabulatorSelection(elementId) {
+    const table = await tableOf(elementId);
     if (!table) {
         return fail("Table not initialized");
     }
@@ -154,8 +185,8 @@ export function copyTabulatorSelection(elementId) {
 
 // Pastes tab-separated lines from the selection's top-left cell on; a single value fills the whole
 // selection. Cells of read-only columns and past the table's edge are left as they are.
-export function pasteTabulatorData(elementId, clipboardData) {
-    const table = tableOf(elementId);
+export async function pasteTabulatorData(elementId, clipboardData) {
+    const table = await tableOf(elementId);
     if (!table) {
         return fail("Table not initialized");
     }
@@ -186,8 +217,8 @@ export function pasteTabulatorData(elementId, clipboardData) {
 }
 
 // The first column of the selection.
-export function getSelectedColumn(elementId) {
-    const table = tableOf(elementId);
+export async function getSelectedColumn(elementId) {
+    const table = await tableOf(elementId);
     if (!table) {
         return fail("Table not initialized");
     }
