@@ -97,6 +97,27 @@ public class MainPageTests
     }
 
     [Fact]
+    public void WithoutR_TheStartWarns_AndCreateStudyStaysDisabled()
+    {
+        using var session = new AppSession(configured: false);
+        var data = TestEnv.TempDir();
+        session.Do("click Cancel");
+        Assert.Contains("R folder not set", session.Answer("OK"));
+        session.Do("click Select Directory");
+        session.Answer(session.BaseFolder);
+        session.Do("click OK");
+
+        session.Do("click LoadRccButton");
+        session.Answer(TestEnv.WriteRcc(data, "A", 1));
+        File.WriteAllText(Path.Combine(data, "A.csv"), "sample\nA\n");
+        session.Do("click LoadProbeAnnotationButton");
+        session.Answer(Path.Combine(data, "A.csv"));
+        session.Do("type NewStudyName Study1");
+
+        Assert.Contains("CreateStudyButton \"Create Study\" (disabled)", session.Show());
+    }
+
+    [Fact]
     public void HelpExitThemeAndDebugMenu()
     {
         using var session = new AppSession();
