@@ -46,7 +46,7 @@ namespace Mopups.Animations
 namespace Mopups.Services
 {
     /// <summary>
-    /// The stack of shown popups, topmost last. Pushed and Popped tell the host what to show.
+    /// The stack of shown popups, topmost last. Pushed tells the host what to show.
     /// </summary>
     public class PopupNavigation
     {
@@ -55,7 +55,6 @@ namespace Mopups.Services
         public IReadOnlyList<PopupPage> PopupStack => _popupStack;
 
         public event EventHandler<PopupPage>? Pushed;
-        public event EventHandler<PopupPage>? Popped;
 
         public Task PushAsync(PopupPage page, bool animate = true)
         {
@@ -81,7 +80,6 @@ namespace Mopups.Services
             page.SendDisappearing();
             // A removed popup leaves the window.
             page.Parent = null;
-            Popped?.Invoke(this, page);
             return Task.CompletedTask;
         }
     }

@@ -28,25 +28,11 @@ namespace Microsoft.UI.Xaml
 
         protected InputCursor? ProtectedCursor { get; set; }
 
-        /// <summary>
-        /// The cursor shown over the element, as the host reads it.
-        /// </summary>
-        public InputCursor? Cursor => ProtectedCursor;
-
         public GeneralTransform TransformToVisual(UIElement? visual) => new();
 
         public bool CapturePointer(Pointer pointer) => true;
 
         public void ReleasePointerCapture(Pointer pointer) => PointerCaptureLost?.Invoke(this, new PointerRoutedEventArgs());
-
-        /// <summary>
-        /// Raised by the host when the pointer moves over or off the element.
-        /// </summary>
-        public void RaisePointerEntered() => PointerEntered?.Invoke(this, new PointerRoutedEventArgs());
-        public void RaisePointerExited() => PointerExited?.Invoke(this, new PointerRoutedEventArgs());
-        public void RaisePointerPressed() => PointerPressed?.Invoke(this, new PointerRoutedEventArgs());
-        public void RaisePointerMoved() => PointerMoved?.Invoke(this, new PointerRoutedEventArgs());
-        public void RaisePointerReleased() => PointerReleased?.Invoke(this, new PointerRoutedEventArgs());
     }
 
     public class FrameworkElement : UIElement
