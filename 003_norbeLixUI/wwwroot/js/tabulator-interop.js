@@ -4,6 +4,8 @@
 // selected range (Delete or Backspace) and through the list editor of "list" columns.
 
 const tables = new Map();
+// Each table's latest build; one table's builds run one after another.
+const builds = new Map();
 
 function ok(extra) {
     return Object.assign({ Success: true }, extra);
@@ -13,14 +15,10 @@ function fail(message) {
     return { Success: false, Message: message };
 }
 
-// The table once it is built and its selection restored.
+// The table once the builds asked for before this call are done and its selection restored.
 async function tableOf(elementId) {
-    const entry = tables.get(elementId);
-    if (!entry) {
-        return undefined;
-    }
-    await entry.ready;
-    return entry.table;
+    await builds.get(elementId);
+    return tables.get(elementId)?.table;
 }
 
 // A column's cells take pasted and cleared values when the component marks it selectable
@@ -51,14 +49,19 @@ function selectedRange(table) {
         .at(-1) ?? null;
 }
 
-// A table being built is only replaced once it is ready, or its late build would draw over the new one.
 // The components rebuild the table whenever their data changes, so the selection is carried over.
-export async function initializeTabulator(elementId, options) {
+// A build starts once the one before it is done, so each replaces the table that is current then.
+export function initializeTabulator(elementId, options) {
+    const build = (builds.get(elementId) ?? Promise.resolve()).then(() => buildTabulator(elementId, options));
+    builds.set(elementId, build);
+    return build;
+}
+
+async function buildTabulator(elementId, options) {
     try {
         const existing = tables.get(elementId);
         let selection = null;
         if (existing) {
-            await existing.ready;
             const range = selectedRange(existing.table);
             if (range) {
                 selection = [range.getTopEdge(), range.getLeftEdge(), range.getBottomEdge(), range.getRightEdge()];
@@ -100,7 +103,7 @@ export async function initializeTabulator(elementId, options) {
                 await new Promise(resolve => setTimeout(resolve));
             }
         });
-        tables.set(elementId, { table, writable, built, ready });
+        tables.set(elementId, { table, writable });
 
         element.addEventListener("keydown", event => {
             if ((event.key === "Delete" || event.key === "Backspace") && clearCells) {

@@ -66,6 +66,19 @@ public sealed class AppSession : IDisposable
 
     public void WaitFor(string text, int seconds = 60) => Assert.Equal("", Driver.Execute($"wait {text} {seconds}"));
 
+    /// <summary>
+    /// Waits until no popup of type T is shown.
+    /// </summary>
+    public void WaitClosed<T>()
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (Ui(() => MopupService.Instance.PopupStack.OfType<T>().Any()))
+        {
+            Assert.True(DateTime.UtcNow < until, $"{typeof(T).Name} is still shown.");
+            Thread.Sleep(50);
+        }
+    }
+
     public void Dispose()
     {
         while (Console.Answer(""))

@@ -1,4 +1,5 @@
 using norbeLix.BL.Utils;
+using norbeLix.UI.Popups;
 
 namespace norbeLix.Tests.App;
 
@@ -42,6 +43,7 @@ public class EditorTests
         session.Do("click Paste");
         session.WaitFor("SampleB | 1 | FALSE");
         session.Do("click Save");
+        session.WaitClosed<RccEditorPopup>();
 
         var rows = CsvUtil.ParseRccCsv(File.ReadAllLines(file));
         Assert.Equal(("TRUE", "1"), (rows[0].IsReference, rows[0].Batch));
@@ -85,6 +87,7 @@ public class EditorTests
         session.Do("click Delete Column");
         session.Answer("Yes");
         session.Do("click Save");
+        session.WaitClosed<AnnotationEditorPopup>();
 
         Assert.Equal(["unique_id,display_id,is_reference,mRNA_discard,Treatment", "S1,One,FALSE,FALSE,ctrl", "S2,Two,FALSE,TRUE,treated"],
             File.ReadAllLines(file));
