@@ -54,9 +54,10 @@ public sealed class HostDriver(HeadlessPlatform platform)
     {
         var page = platform.TopPage;
         var text = new StringBuilder();
+        var background = page.BackgroundColor is { } color ? $" background {color.ToRgbaHex()}" : "";
         text.AppendLine(page == platform.CurrentPage
-            ? $"== window: {((ITitledElement)platform.Window).Title} =="
-            : $"== popup: {page.GetType().Name} ==");
+            ? $"== window: {((ITitledElement)platform.Window).Title} =={background}"
+            : $"== popup: {page.GetType().Name} =={background}");
         foreach (var element in Descendants(page).Where(IsShown))
         {
             var name = string.IsNullOrEmpty(element.StyleId) || element.StyleId == element.GetType().Name ? "" : element.StyleId + " ";

@@ -119,7 +119,6 @@ step_configure <- function(args) {
                Plot_Height_Factor = "1", stringsAsFactors = FALSE)
   pipeline <- rbind(
     module("load_rccs", "load_rccs", specific = if (length(analytes) > 1) "merge" else ""),
-    module("QC", "qc"),
     module("Normalization", "normalization",
            specific = paste(na.omit(normalization[analytes]), collapse = "::")),
     module("PCA", "pca", variables = variable),
@@ -204,6 +203,15 @@ step_finalize <- function(args) {
   }
   log("Study ", args$studyName, ": ", nrow(pipeline), " modules over ", length(data), " analyte(s)")
 
+  # QC is no row of pipeline.csv: the pipeline runs it on every analyte by itself.
+  log("Running QC")
+  for (analyte in names(data)) {
+    d <- data[[analyte]]
+    write_csv(data.frame(sample = colnames(d$counts), total_counts = colSums(d$counts),
+                         positive_geomean = apply(d$counts[d$classes == "Positive", , drop = FALSE], 2, geomean)),
+              file.path(folder, paste0("qc_", analyte, ".csv")))
+  }
+
   for (i in seq_len(nrow(pipeline))) {
     row <- pipeline[i, ]
     log("Running module ", row$Module, " (", row$Name, ")")
@@ -215,9 +223,6 @@ step_finalize <- function(args) {
       out <- function(suffix) file.path(folder, paste0(row$Name, "_", analyte, "_", suffix, ".csv"))
       switch(row$Module,
         load_rccs = write.csv(counts, out("counts")),
-        QC = write_csv(data.frame(sample = colnames(counts), total_counts = colSums(counts),
-                                  positive_geomean = apply(counts[d$classes == "Positive", , drop = FALSE], 2, geomean),
-                                  check.names = FALSE), out("qc")),
         Normalization = {
           normalized <- normalize(counts, d$classes, d$names, analyte, row$Module_Specific)
           data[[analyte]]$normalized <- normalized

@@ -350,6 +350,21 @@ public class ResizableGrid : Grid
         _cellData[position] = cellData ?? "";
     }
 
+    /// <summary>
+    /// Drops the cells registered for rows from firstRow on, once those rows are removed.
+    /// </summary>
+    public void RemoveRowsFrom(int firstRow)
+    {
+        foreach (var cellPos in _cellViews.Keys.Where(pos => pos.Row >= firstRow).ToList())
+        {
+            _cellViews.Remove(cellPos);
+            _cellData.Remove(cellPos);
+            _cellReadOnlyStatus.Remove(cellPos);
+            _cellBorders.Remove(cellPos);
+            _selectedCells.Remove(cellPos);
+        }
+    }
+
 
     public void EnableAllCellGestures()
     {

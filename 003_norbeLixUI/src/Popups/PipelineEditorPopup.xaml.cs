@@ -968,6 +968,7 @@ public partial class PipelineEditorPopup : PopupPage
                 continue;
             AnnotationData.RemoveAt(rowIndex);
         }
+        HeaderGrid?.RemoveRowsFrom(AnnotationData.Count);
 
         // remove rows
         if (rowIndicesToRemove.Count > AnnotationData.Count * 0.3)

@@ -126,8 +126,12 @@ public class MainPageTests
         Assert.Equal(["https://support.example/pipeline-support"], session.Platform.OpenedUris);
 
         session.Do("click ThemeButton");
+        session.Answer("Dark");
+        var dark = session.Show().Split('\n')[0];
+        session.Do("click ThemeButton");
         session.Answer("Light");
-        Assert.Equal(AppTheme.Light, session.Ui(() => session.Platform.App.UserAppTheme));
+        Assert.Matches("^== window: .* == background #[0-9A-F]{6}$", dark);
+        Assert.NotEqual(dark, session.Show().Split('\n')[0]);
 
         session.Do("click DebugButton");
         Assert.Contains("Fail study", session.Answer("Study folder pop-up"));

@@ -34,7 +34,8 @@ public class StudyRunTests
         session.WaitFor("popup: AnnotationEditorPopup");
         Assert.Contains("mRNA_discard", File.ReadAllText(Path.Combine(study, "sample_annotation.csv")));
         session.Do("click Save");
-        session.WaitFor("popup: PipelineEditorPopup");
+        session.WaitFor("picker \"Boxplot\" of Normalization");
+        Assert.DoesNotContain("picker \"\" of Normalization", session.Show());
         session.Do("click Save");
         session.WaitFor("Pipeline file configured!");
 
@@ -86,8 +87,8 @@ public class StudyRunTests
         session.Do("click DebugButton");
         session.Answer("Pipeline editor");
         session.Answer(pipelineFile);
-        session.WaitFor("popup: PipelineEditorPopup");
-        Thread.Sleep(700);
+        // The editor's pickers are enabled once it has loaded.
+        session.WaitFor("picker \"PCA\" of Normalization|PCA|Heatmap|Boxplot\n");
         return (session, pipelineFile);
     }
 
@@ -131,6 +132,8 @@ public class StudyRunTests
         session.Do("click Add Row");
         session.Do("tap Entry#15");
         session.Do("click Remove Row");
+        session.Do("click Select All");
+        Assert.Contains("Selected: 32 cells", session.Show());
         session.Do("type Entry#17 2");
         session.Do("type Entry#18 1.5");
         session.Do("click Save");
