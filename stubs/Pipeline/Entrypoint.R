@@ -203,7 +203,7 @@ step_finalize <- function(args) {
   }
   log("Study ", args$studyName, ": ", nrow(pipeline), " modules over ", length(data), " analyte(s)")
 
-  # QC is no row of pipeline.csv: the pipeline runs it on every analyte by itself.
+  # QC is not a row of pipeline.csv: the pipeline runs it on every analyte by itself.
   log("Running QC")
   for (analyte in names(data)) {
     d <- data[[analyte]]
