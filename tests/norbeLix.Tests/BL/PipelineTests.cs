@@ -10,10 +10,12 @@ public class PipelineTests
     /// <summary>
     /// The executor and pipeline joined as MauiProgram and MainPage join them.
     /// </summary>
-    private static async Task<IPipeline> NewPipeline()
+    private static async Task<IPipeline> NewPipeline(string? rFolder = null)
     {
         TestEnv.FreshRegistry();
         TestEnv.UseStubR();
+        if (rFolder != null)
+            RegistryUtil.SetRInstallationFolder(rFolder);
         IRExecutor executor = new RScriptExecutor();
         await executor.InitEnvironment();
         IPipeline pipeline = new DefaultPipeline();
@@ -81,6 +83,22 @@ public class PipelineTests
 
         Assert.Contains(errors, line => line.Contains("Cannot read RCC file"));
         Assert.Null(pipeline.GetStepArtifact(EPipelineStep.RccParsing));
+    }
+
+    [Fact]
+    public async Task PrepareStep_WhoseScriptWritesNoPipelineFile_Throws()
+    {
+        // An R whose scripts succeed and write nothing, on a study that has its sample annotation.
+        var r = TestEnv.TempDir();
+        TestEnv.WriteScript(Path.Combine(r, "bin", "R.exe"), "exit 0");
+        TestEnv.WriteScript(Path.Combine(r, "bin", "Rscript.exe"), "exit 0");
+        var pipeline = await NewPipeline(r);
+        var basePath = TestEnv.TempDir();
+        Directory.CreateDirectory(Path.Combine(basePath, "Study1"));
+        File.WriteAllText(Path.Combine(basePath, "Study1", "sample_annotation.csv"), "unique_id\nS1\n");
+        pipeline.Setup("Study1", basePath, ["S1.RCC"], ["annotation.csv"]);
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() => pipeline.DoAction(EPipelineStep.PreparePipeline));
     }
 
     [Fact]

@@ -220,14 +220,12 @@ public class DefaultPipeline : IPipeline
         await PushRLogs(EPipelineStep.PreparePipeline);
         Cleanup();
 
-        // This step reports the sample annotation file rather than the pipeline file that
-        // GetStepArtifact lists for it.
-        var samplePath = Path.Combine(_studyPath!, _studyName!, _sampleAnnotationFileName);
-        if (!File.Exists(samplePath))
+        var pipelinePath = Path.Combine(_studyPath!, _studyName!, _pipelineFileName);
+        if (!File.Exists(pipelinePath))
         {
-            throw new FileNotFoundException("Annotation annotation file not found after generating it.", _sampleAnnotationFileName);
+            throw new FileNotFoundException("Pipeline file not found after generating it.", _pipelineFileName);
         }
-        return samplePath;
+        return pipelinePath;
     }
 
     /// <summary>
@@ -299,9 +297,9 @@ public class DefaultPipeline : IPipeline
     /// <returns>The generated parameters.</returns>
     private string[] GeneratePipelineParameters(string step)
     {
-        // The file list lives at a fixed name in the shared temp folder, so two pipelines running
-        // at once would overwrite each other's list.
-        var rccPath = Path.Combine(Path.GetTempPath(), _RCCFileList);
+        // The file list in the shared temp folder is named after the study ID, so two pipelines
+        // running at once each keep their own list.
+        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_RCCFileList}");
         if (File.Exists(rccPath))
         {
             File.Delete(rccPath);
@@ -411,7 +409,7 @@ public class DefaultPipeline : IPipeline
     /// </summary>
     private void Cleanup()
     {
-        var rccPath = Path.Combine(Path.GetTempPath(), _RCCFileList);
+        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_RCCFileList}");
         if (File.Exists(rccPath))
         {
             File.Delete(rccPath);
