@@ -21,8 +21,8 @@ public class CursorBehavior
     if (bindable is VisualElement visualElement)
     {
       // Only visual elements get a cursor. The platform context always comes from the first open
-      // window, and it is null before that window has a handler.
-      visualElement.SetCustomCursor((ECursorIcon)newvalue, Microsoft.Maui.Controls.Application.Current?.Windows[0]?.Handler?.MauiContext);
+      // window, and it is null before there is a window or before that window has a handler.
+      visualElement.SetCustomCursor((ECursorIcon)newvalue, Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Handler?.MauiContext);
     }
   }
 

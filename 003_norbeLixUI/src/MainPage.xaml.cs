@@ -389,7 +389,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>
-    private void OnPageLoaded(object sender, EventArgs e)
+    private async void OnPageLoaded(object sender, EventArgs e)
     {
         Window.MinimumWidth = 1280;
         Window.MinimumHeight = 720;
@@ -397,7 +397,7 @@ public partial class MainPage : ContentPage
         try
         {
             CheckBaseFolder();
-            CheckForRAvailability();
+            await CheckForRAvailability();
         }
         catch (Exception ex)
         {
@@ -497,7 +497,7 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// Check that R is available, ask the user for it if not, and initialize the R environment
     /// </summary>
-    private async void CheckForRAvailability()
+    private async Task CheckForRAvailability()
     {
         // Check for and get an R folder location
         if (!RUtil.IsRInstalled())
@@ -781,7 +781,11 @@ public partial class MainPage : ContentPage
         }
         catch (Exception)
         {
-            // Suppress any errors to avoid unhandled exceptions in event handler!
+            // Suppress any errors to avoid unhandled exceptions in event handler! The files added
+            // before the error are still shown.
+            RccFiles.SuppressNotifications = false;
+            ProbeAnnotationFiles.SuppressNotifications = false;
+            SwitchFileView();
         }
     }
     #endregion Overrides

@@ -677,12 +677,12 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
 
     private async void OnSelectAllRequested(object? sender, EventArgs e)
     {
-        await SelectAllDataAsync();
+        await InvokeAsync(SelectAllDataAsync);
     }
 
     private async void OnClearSelectionRequested(object? sender, EventArgs e)
     {
-        await ClearSelectionAsync();
+        await InvokeAsync(ClearSelectionAsync);
     }
 
     /// <summary>
@@ -704,28 +704,31 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
 
     private async void OnPasteDataRequested(object? sender, PasteDataRequestEventArgs e)
     {
-        try
+        await InvokeAsync(async () =>
         {
-            // Whitespace-only clipboard text is refused before any interop call.
-            if (string.IsNullOrWhiteSpace(e.ClipboardData))
+            try
             {
-                SetStatusMessage("No data in clipboard to paste", "warning");
-                e.PasteResult.SetResult(false);
-                return;
-            }
+                // Whitespace-only clipboard text is refused before any interop call.
+                if (string.IsNullOrWhiteSpace(e.ClipboardData))
+                {
+                    SetStatusMessage("No data in clipboard to paste", "warning");
+                    e.PasteResult.SetResult(false);
+                    return;
+                }
 
-            var success = await PasteDataIntoTableAsync(e.ClipboardData);
-            if (!success)
-            {
-                SetStatusMessage("Failed to paste data into table", "error");
+                var success = await PasteDataIntoTableAsync(e.ClipboardData);
+                if (!success)
+                {
+                    SetStatusMessage("Failed to paste data into table", "error");
+                }
+                e.PasteResult.SetResult(success);
             }
-            e.PasteResult.SetResult(success);
-        }
-        catch (Exception ex)
-        {
-            SetStatusMessage($"Error pasting data: {ex.Message}", "error");
-            e.PasteResult.SetResult(false);
-        }
+            catch (Exception ex)
+            {
+                SetStatusMessage($"Error pasting data: {ex.Message}", "error");
+                e.PasteResult.SetResult(false);
+            }
+        });
     }
 
     private async void OnCopyDataRequested(object? sender, CopyDataRequestEventArgs e)
@@ -917,19 +920,19 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
             // throwing.
             if (columnIndex.HasValue && columnIndex.Value >= 0 && columnIndex.Value < customColumns.Count)
             {
-                e.ColumnFound.SetResult(true);
                 e.IsCustom = customColumns[columnIndex.Value];
+                e.ColumnFound.SetResult(true);
             }
             else
             {
-                e.ColumnFound.SetResult(false);
                 e.IsCustom = false;
+                e.ColumnFound.SetResult(false);
             }
         }
         catch
         {
-            e.ColumnFound.SetResult(false);
             e.IsCustom = false;
+            e.ColumnFound.SetResult(false);
         }
     }
 
@@ -1145,12 +1148,19 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
    
     /// <summary>
     /// Lets the service dispose this component's table resources. DisposeResult is set after
-    /// DisposeAsync finishes.
+    /// DisposeAsync finishes, false when it failed.
     /// </summary>
     private async void OnDisposeRequested(object? sender, DisposeTableServiceEventArgs e)
     {
-        await DisposeAsync();
-        e.DisposeResult.SetResult(true);
+        try
+        {
+            await DisposeAsync();
+            e.DisposeResult.SetResult(true);
+        }
+        catch
+        {
+            e.DisposeResult.SetResult(false);
+        }
     }
 
     #endregion

@@ -459,12 +459,12 @@ namespace norbeLix.UI.Components
 
         private async void OnSelectAllRequested(object? sender, EventArgs e)
         {
-            await SelectAllDataAsync();
+            await InvokeAsync(SelectAllDataAsync);
         }
 
         private async void OnClearSelectionRequested(object? sender, EventArgs e)
         {
-            await ClearSelectionAsync();
+            await InvokeAsync(ClearSelectionAsync);
         }
 
         /// <summary>
@@ -486,25 +486,28 @@ namespace norbeLix.UI.Components
 
         private async void OnPasteDataRequested(object? sender, PasteDataRequestEventArgs e)
         {
-            try
+            await InvokeAsync(async () =>
             {
-                // Empty or whitespace-only clipboard text is rejected before any call into JS.
-                if (string.IsNullOrWhiteSpace(e.ClipboardData))
+                try
                 {
-                    SetStatusMessage("No data in clipboard to paste", "warning");
-                    e.PasteResult.SetResult(false);
-                    return;
-                }
+                    // Empty or whitespace-only clipboard text is rejected before any call into JS.
+                    if (string.IsNullOrWhiteSpace(e.ClipboardData))
+                    {
+                        SetStatusMessage("No data in clipboard to paste", "warning");
+                        e.PasteResult.SetResult(false);
+                        return;
+                    }
 
-                bool success = await PasteDataIntoTableAsync(e.ClipboardData);
-                if (!success) SetStatusMessage("Failed to paste data into table", "error");
-                e.PasteResult.SetResult(success);
-            }
-            catch (Exception ex)
-            {
-                SetStatusMessage($"Error pasting data: {ex.Message}", "error");
-                e.PasteResult.SetResult(false);
-            }
+                    bool success = await PasteDataIntoTableAsync(e.ClipboardData);
+                    if (!success) SetStatusMessage("Failed to paste data into table", "error");
+                    e.PasteResult.SetResult(success);
+                }
+                catch (Exception ex)
+                {
+                    SetStatusMessage($"Error pasting data: {ex.Message}", "error");
+                    e.PasteResult.SetResult(false);
+                }
+            });
         }
 
         private async void OnCopyDataRequested(object? sender, CopyDataRequestEventArgs e)
@@ -616,12 +619,20 @@ namespace norbeLix.UI.Components
 
         /// <summary>
         /// DisposeAsync also unsubscribes this handler. The result is set only after cleanup has
-        /// finished, so whoever awaits it sees a fully released component.
+        /// finished, so whoever awaits it sees a fully released component; it is false when the
+        /// cleanup failed.
         /// </summary>
         private async void OnDisposeRequested(object? sender, DisposeTableServiceEventArgs e)
         {
-            await DisposeAsync();
-            e.DisposeResult.SetResult(true);
+            try
+            {
+                await DisposeAsync();
+                e.DisposeResult.SetResult(true);
+            }
+            catch
+            {
+                e.DisposeResult.SetResult(false);
+            }
         }
 
 

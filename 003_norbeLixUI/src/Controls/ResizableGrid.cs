@@ -35,6 +35,7 @@ public class ResizableGrid : Grid
     private readonly Dictionary<CellPosition, Border> _cellBorders = new();
     private readonly HashSet<CellPosition> _pendingUpdates = new();
     private readonly Dictionary<int, ColumnActionButtons> _columnActionButtons = new();
+    private readonly HashSet<View> _cellsWithGestures = new();
 
     private bool _isUpdatingAppearance = false;
     public enum CellSelectType
@@ -130,10 +131,11 @@ public class ResizableGrid : Grid
                 entry.IsEnabled = false;
             }
         }
-        // Then clear focus for all collected cells
+        // Then clear focus for all collected cells; they are disabled now, so IsFocused is not
+        // asked again
         foreach (var position in cellsToProcess)
         {
-            ClearControlFocus(position);
+            _cellViews[position].Unfocus();
         }
 
         foreach (var kvp in _cellViews)
@@ -265,12 +267,18 @@ public class ResizableGrid : Grid
             }
         }
 
-        // The grid starts over: cells, selection, borders and action buttons must be registered
-        // again after this.
+        // The grid starts over: cells, read-only overrides, selection, borders and action buttons
+        // must be registered again after this. The old splitters and action buttons leave the
+        // grid's children.
         ColumnDefinitions.Clear();
+        foreach (var child in _splitters.Cast<View>().Concat(_columnActionButtons.Values))
+        {
+            Children.Remove(child);
+        }
         _splitters.Clear();
         _cellViews.Clear();
         _cellData.Clear();
+        _cellReadOnlyStatus.Clear();
         _selectedCells.Clear();
         _cellBorders.Clear();
         _pendingUpdates.Clear();
@@ -383,6 +391,10 @@ public class ResizableGrid : Grid
     /// </summary>
     private void AddSelectionGestures(View cellView, CellPosition position)
     {
+        // A view keeps the handlers it was given first. The "-=" below cannot unhook them, since
+        // each lambda is a new delegate, so hooking the view again would only add duplicates.
+        if (!_cellsWithGestures.Add(cellView)) return;
+
         // Handle Entry specially since tapping and focus is complicated
         if (cellView is Entry entry)
         {
@@ -915,6 +927,7 @@ public class ResizableGrid : Grid
                     {
                         // Single line with commas - possibly comma-separated values
                         values = rowText.Split(',').ToList();
+                        isSingleColumnPaste = false; // Spread across columns, as tabs are
                     }
                     else
                     {
@@ -1458,8 +1471,12 @@ public class ResizableGrid : Grid
         var cellsToRemove = _cellViews.Keys.Where(pos => pos.Column == columnIndex).ToList();
         foreach (var cellPos in cellsToRemove)
         {
+            // The cell, or the border around it, also leaves the layout that holds it.
+            View removedView = _cellBorders.TryGetValue(cellPos, out var removedBorder) ? removedBorder : _cellViews[cellPos];
+            (removedView.Parent as Layout)?.Remove(removedView);
             _cellViews.Remove(cellPos);
             _cellData.Remove(cellPos);
+            _cellReadOnlyStatus.Remove(cellPos);
             _cellBorders.Remove(cellPos);
             _selectedCells.Remove(cellPos);
         }
@@ -1472,6 +1489,7 @@ public class ResizableGrid : Grid
         var updatedCellViews = new Dictionary<CellPosition, View>();
         var updatedCellData = new Dictionary<CellPosition, string>();
         var updatedCellBorders = new Dictionary<CellPosition, Border>();
+        var updatedCellReadOnlyStatus = new Dictionary<CellPosition, bool>();
         var updatedSelectedCells = new HashSet<CellPosition>();
 
         // First, copy cells that are to the left of the removed column
@@ -1494,6 +1512,13 @@ public class ResizableGrid : Grid
             if (kvp.Key.Column < columnIndex)
             {
                 updatedCellBorders[kvp.Key] = kvp.Value;
+            }
+        }
+        foreach (var kvp in _cellReadOnlyStatus)
+        {
+            if (kvp.Key.Column < columnIndex)
+            {
+                updatedCellReadOnlyStatus[kvp.Key] = kvp.Value;
             }
         }
         foreach (var pos in _selectedCells)
@@ -1529,6 +1554,14 @@ public class ResizableGrid : Grid
             if (_cellBorders.TryGetValue(cellPos, out var border))
             {
                 updatedCellBorders[newPos] = border;
+                // A wrapped cell is placed in the layout through its border.
+                Grid.SetColumn(border, newPos.Column);
+            }
+
+            // Move the cell's read-only override
+            if (_cellReadOnlyStatus.TryGetValue(cellPos, out var isReadOnly))
+            {
+                updatedCellReadOnlyStatus[newPos] = isReadOnly;
             }
 
             // Update selection if this cell was selected
@@ -1542,6 +1575,7 @@ public class ResizableGrid : Grid
         _cellViews.Clear();
         _cellData.Clear();
         _cellBorders.Clear();
+        _cellReadOnlyStatus.Clear();
         _selectedCells.Clear();
 
         foreach (var kvp in updatedCellViews)
@@ -1555,6 +1589,10 @@ public class ResizableGrid : Grid
         foreach (var kvp in updatedCellBorders)
         {
             _cellBorders[kvp.Key] = kvp.Value;
+        }
+        foreach (var kvp in updatedCellReadOnlyStatus)
+        {
+            _cellReadOnlyStatus[kvp.Key] = kvp.Value;
         }
         foreach (var pos in updatedSelectedCells)
         {

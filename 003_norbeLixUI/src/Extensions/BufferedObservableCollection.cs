@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 
 namespace norbeLix.UI.Extensions;
 
@@ -22,9 +23,12 @@ public class BufferedObservableCollection<T> : ObservableCollection<T>
                 return;
             }
             _suppressNotifications = value;
-            // Re-enabling raises one Reset that covers every item added while suppressed.
+            // Re-enabling raises one Reset, with Count and the indexer, that covers every item
+            // added while suppressed.
             if (!_suppressNotifications)
             {
+                this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+                this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
                 this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             }
         }

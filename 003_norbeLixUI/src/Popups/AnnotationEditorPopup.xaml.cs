@@ -43,9 +43,9 @@ namespace norbeLix.UI.Popups
             {
                 await _annotationDataService.LoadDataAsync(filePath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw;
+                await DisplayAlert("Error", "Failed to load CSV file: " + ex.Message, "OK");
             }
         }
 
@@ -169,9 +169,16 @@ namespace norbeLix.UI.Popups
                 break;
             }
 
-            // Sync before modifying (important!)
-            await _annotationDataService.RequestSyncTableDataAsync();
-            _annotationDataService.AddColumn(newColName);
+            try
+            {
+                // Sync before modifying (important!)
+                await _annotationDataService.RequestSyncTableDataAsync();
+                _annotationDataService.AddColumn(newColName);
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", "Failed to add column: " + ex.Message, "OK");
+            }
         }
 
         private async void OnRemoveColumnClicked(object sender, EventArgs e)
@@ -213,8 +220,9 @@ namespace norbeLix.UI.Popups
                 // Remove column from data
                 await _annotationDataService.RequestDeleteColumnAsync((int)currentColumnIndex);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert("Error", "Failed to delete column: " + ex.Message, "OK");
             }
         }
 

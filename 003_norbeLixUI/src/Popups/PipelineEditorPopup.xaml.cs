@@ -536,8 +536,7 @@ public partial class PipelineEditorPopup : PopupPage
             .Where(row =>
             {
                 // A row is invalid if either factor is blank, fails invariant-culture parsing, is
-                // exactly 0 or is above 20. Negative values and values between 0 and 0.1 pass this
-                // check.
+                // 0 or below, or is above 20. Values between 0 and 0.1 pass this check.
                 if (string.IsNullOrWhiteSpace(row.PlotHeightFactor) || string.IsNullOrWhiteSpace(row.PlotWidthFactor))
                     return true;
 
@@ -550,7 +549,7 @@ public partial class PipelineEditorPopup : PopupPage
                     NumberFormatInfo.InvariantInfo,
                     out var w);
 
-                return !heightValid || !widthValid || h.Equals(0) || h > 20 || w.Equals(0) || w > 20;
+                return !heightValid || !widthValid || h <= 0 || h > 20 || w <= 0 || w > 20;
             })
             .ToList();
 

@@ -28,8 +28,7 @@ public partial class RccEditorPopup
         _filePath = filePath;
         _rccDataService = rccDataService;
 
-        // Fire-and-forget from the constructor; the rethrow in the handler lands on an async void,
-        // not on the caller.
+        // Fire-and-forget from the constructor; a failed load is shown in an alert.
         LoadCsvDataAsync(_filePath);
     }
 
@@ -39,9 +38,9 @@ public partial class RccEditorPopup
         {
             await _rccDataService.LoadDataAsync(filePath);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            throw;
+            await DisplayAlert("Error", "Failed to load CSV file: " + ex.Message, "OK");
         }
     }
 

@@ -9,17 +9,17 @@ namespace norbeLix.UI.Popups;
 public partial class StudyDirectoryPopup
 {
     private TaskCompletionSource<bool> _tcs;
-    private string _selectedPath = "";
+    private string? _selectedPath;
 
     public StudyDirectoryPopup()
     {
         InitializeComponent();
         _tcs = new();
 
-        // NONE is display text only, and is stored as-is if OK is pressed without picking.
-        _selectedPath = RegistryUtil.GetBaseStudyFolder() ?? "NONE";
+        // NONE is display text only; OK without a folder stores nothing.
+        _selectedPath = RegistryUtil.GetBaseStudyFolder();
 
-        DirectoryLabel.Text = $"Selected Directory: {_selectedPath}";
+        DirectoryLabel.Text = $"Selected Directory: {_selectedPath ?? "NONE"}";
     }
 
     [SupportedOSPlatform("android")]
@@ -47,7 +47,8 @@ public partial class StudyDirectoryPopup
 
     private async void OnOkClicked(object? sender, EventArgs e)
     {
-        RegistryUtil.SetBaseStudyFolder(_selectedPath);
+        if (_selectedPath != null)
+            RegistryUtil.SetBaseStudyFolder(_selectedPath);
         // The result is set before popping so the waiting caller resumes even if the pop throws.
         _tcs.TrySetResult(true); // Return true on OK
 

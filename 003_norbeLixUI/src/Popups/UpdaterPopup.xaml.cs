@@ -13,7 +13,8 @@ namespace norbeLix.UI.Popups;
 public partial class UpdaterPopup
 {
     /// <summary>
-    /// Null means dismissed by back button; the enum values come from the action buttons.
+    /// Null means dismissed by the back button or a background click; the enum values come from
+    /// the action buttons.
     /// </summary>
     private readonly TaskCompletionSource<EUpdateAction?> _tcs;
     private readonly IUpdateService _updateService;
@@ -90,9 +91,8 @@ public partial class UpdaterPopup
     {
         try
         {
-            // Not awaited, so the catch only sees failures thrown synchronously, and the popup
-            // stays open without a result.
-            _ = Browser.Default.OpenAsync(_updateInfo.DownloadUrl);
+            // The popup stays open without a result, so the user can still pick another action.
+            await Browser.Default.OpenAsync(_updateInfo.DownloadUrl);
         }
         catch (Exception ex)
         {
@@ -249,5 +249,13 @@ public partial class UpdaterPopup
         // forever.
         _tcs.TrySetResult(null);
         return base.OnBackButtonPressed();
+    }
+
+    protected override void OnDisappearing()
+    {
+        // However the popup is closed (a background click included), the caller gets an answer;
+        // an action button's result set before this is kept.
+        _tcs.TrySetResult(null);
+        base.OnDisappearing();
     }
 }

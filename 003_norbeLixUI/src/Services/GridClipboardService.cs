@@ -45,11 +45,13 @@ public class GridClipboardService : IDisposable
     public void StartKeyboardMonitoring()
     {
         // Shares the lock with Dispose so monitoring cannot start after disposal. Calling this
-        // twice replaces _keyboardTimer without stopping the earlier timer, which keeps ticking.
+        // twice disposes the earlier timer before the new one replaces it.
         lock (_disposeLock)
         {
             // Check if disposed
             if (_disposed) return;
+
+            _keyboardTimer?.Dispose();
 
             // 100ms bounds the shortcut latency; a press and release both shorter than one
             // interval can be missed entirely.

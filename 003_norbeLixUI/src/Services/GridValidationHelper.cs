@@ -91,8 +91,8 @@ namespace norbeLix.UI.Services
                     return;
                 }
                 
-                // Validate numeric input
-                if (IsValidNumeric(newValue, allowDecimals, allowNegative))
+                // Validate numeric input; a lone minus sign starts a negative number
+                if (IsValidNumeric(newValue, allowDecimals, allowNegative) || (allowNegative && newValue == "-"))
                 {
                     setCurrentValue(newValue);
                 }
@@ -118,7 +118,8 @@ namespace norbeLix.UI.Services
                 if (sender is not Entry entry) return;
                 
                 // Matching ignores case, but the user's casing is stored, so "YES" is kept as
-                // typed when "yes" is allowed.
+                // typed when "yes" is allowed. The start of an allowed value is kept while it is
+                // typed, so "ye" passes on the way to "yes".
                 string newValue = e.NewTextValue?.Trim() ?? "";
                 
                 // Allow empty values if specified
@@ -130,7 +131,7 @@ namespace norbeLix.UI.Services
                 
                 // Check if value is in allowed list (case-insensitive)
                 bool isAllowed = allowedValues.Any(allowed => 
-                    string.Equals(allowed, newValue, StringComparison.OrdinalIgnoreCase));
+                    allowed.StartsWith(newValue, StringComparison.OrdinalIgnoreCase));
                 
                 if (isAllowed)
                 {
@@ -248,7 +249,7 @@ namespace norbeLix.UI.Services
                 }
                 
                 // Allow partial input that could form a valid number
-                if (IsPartialNumericInput(newValue, minValue))
+                if (IsPartialNumericInput(newValue, minValue, maxValue))
                 {
                     // Set the value immediately for grid updates
                     UpdateCellDataAndGrid<View>(newValue, setCurrentValue, entry, grid, findPosition);
@@ -303,8 +304,9 @@ namespace norbeLix.UI.Services
         /// </summary>
         /// <param name="text">The input text</param>
         /// <param name="minValue">The minimum allowed value</param>
+        /// <param name="maxValue">The maximum allowed value</param>
         /// <returns>True if the input could form a valid number</returns>
-        private static bool IsPartialNumericInput(string text, double minValue)
+        private static bool IsPartialNumericInput(string text, double minValue, double maxValue)
         {
             // Allow "-" as a starting character if negative numbers are allowed
             if (text == "-" && minValue < 0)
@@ -332,11 +334,13 @@ namespace norbeLix.UI.Services
             
             // Allow trailing decimal separator temporarily
             var decimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-            // Any text ending in the culture separator passes, e.g. "999." with max 10, with no
-            // range check.
+            // Text ending in the culture separator passes while its digits can still reach the
+            // range, e.g. "0." with min 0.1, but not "999." with max 10.
             if (text.EndsWith(decimalSeparator, StringComparison.Ordinal))
             {
-                return true;
+                return !double.TryParse(text[..^decimalSeparator.Length], System.Globalization.NumberStyles.Float,
+                           System.Globalization.CultureInfo.CurrentCulture, out var whole)
+                       || (whole <= maxValue && whole + 1 > minValue);
             }
             
             return false;

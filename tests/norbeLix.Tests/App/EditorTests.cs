@@ -92,4 +92,18 @@ public class EditorTests
         Assert.Equal(["unique_id,display_id,is_reference,mRNA_discard,Treatment", "S1,One,FALSE,FALSE,ctrl", "S2,Two,FALSE,TRUE,treated"],
             File.ReadAllLines(file));
     }
+
+    [Fact]
+    public void SampleEditor_AColumnThatCannotBeAdded_IsReportedInAnAlert()
+    {
+        var (session, _) = OpenEditor("Sample editor", "sample_annotation.csv",
+            "unique_id,display_id,is_reference\nS1,One,FALSE\n", "S1 | One | FALSE");
+        using var _ = session;
+
+        // The rows already hold display_id under the header shown as "Display ID".
+        session.Do("click Add Column");
+        session.Answer("display_id");
+
+        Assert.Contains("Failed to add column", session.Answer("OK"));
+    }
 }

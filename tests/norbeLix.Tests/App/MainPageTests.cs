@@ -118,6 +118,19 @@ public class MainPageTests
     }
 
     [Fact]
+    public void BaseFolderPopup_OkWithoutAFolder_SavesNone()
+    {
+        using var session = new AppSession(configured: false);
+        session.Do("click Cancel");
+        Assert.Contains("R folder not set", session.Answer("OK"));
+
+        Assert.Contains("Selected Directory: NONE", session.Show());
+        session.Do("click OK");
+
+        Assert.Null(RegistryUtil.GetBaseStudyFolder());
+    }
+
+    [Fact]
     public void HelpExitThemeAndDebugMenu()
     {
         using var session = new AppSession();

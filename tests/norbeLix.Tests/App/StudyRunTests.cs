@@ -106,6 +106,13 @@ public class StudyRunTests
         session.Do("type Entry#11 pca");
         session.Do("type Entry#13 wide");
         Assert.Equal("1", session.Find<Entry>("Entry#13").Text);
+        session.Do("type Entry#13 25.");
+        Assert.Equal("1", session.Find<Entry>("Entry#13").Text);
+        // One pasted line of comma-separated values fills the cells from the selected one rightwards.
+        session.Do("tap Entry#13");
+        session.Platform.Clipboard.SetTextAsync("2,1.5").Wait();
+        session.Do("click Paste");
+        Assert.Equal(("2", "1.5"), (session.Find<Entry>("Entry#13").Text, session.Find<Entry>("Entry#14").Text));
         session.Do("type Entry#13 ");
         session.Do("click Save");
         Assert.Contains("Plot Width Factor and Plot Height Factor must be", session.Answer("OK"));

@@ -128,6 +128,8 @@ public class AnnotationDataService : IAnnotationDataService
             }
             catch (Exception)
             {
+                // A failed load leaves the collection notifying again.
+                AnnotationData.SuppressNotifications = false;
                 throw;
             }
         });
@@ -171,7 +173,7 @@ public class AnnotationDataService : IAnnotationDataService
                 
                 // Use display headers for CSV headers since we now work with original column names throughout
                 var csvHeaders = HeaderTexts.Select(GetOriginalColumnName).ToList();
-                csvLines.Add(string.Join(",", csvHeaders));
+                csvLines.Add(string.Join(",", csvHeaders.Select(EscapeCsvValue)));
 
                 foreach (var row in AnnotationData)
                 {
@@ -193,8 +195,7 @@ public class AnnotationDataService : IAnnotationDataService
                     csvLines.Add(string.Join(",", values));
                 }
 
-                // Lines are written as-is, with no quoting of header names. Column names that
-                // contain commas would shift columns.
+                // Header names are quoted like values, so a name with a comma keeps its column.
                 File.WriteAllLines(filePath, csvLines);
                 
                 // Notify data was saved
@@ -313,7 +314,7 @@ public class AnnotationDataService : IAnnotationDataService
         // An index outside the headers does nothing and raises no events.
         if (columnIndex >= 0 && columnIndex < HeaderTexts.Count)
         {
-            var oldColumnName = HeaderTexts[columnIndex];
+            var oldColumnName = GetOriginalColumnName(HeaderTexts[columnIndex]);
             
             // Update the header
             HeaderTexts[columnIndex] = newName;
@@ -321,8 +322,8 @@ public class AnnotationDataService : IAnnotationDataService
             // Update existing data rows to use the new column name
             foreach (var row in AnnotationData)
             {
-                // This matches rows by the header text. For a known column that is the display
-                // name, which row keys do not use, so those rows keep the old key.
+                // Rows are keyed by original column names, so a known column is matched by its
+                // original name, not its display name.
                 if (row.TryGetValue(oldColumnName, out var value))
                 {
                     row.Remove(oldColumnName);

@@ -63,6 +63,8 @@ public class RccDataService : IRccDataService
             }
             catch (Exception)
             {
+                // A failed load leaves the collection notifying again.
+                AnnotationData.SuppressNotifications = false;
                 throw;
             }
         });
