@@ -397,14 +397,16 @@ public partial class MainPage : ContentPage
         try
         {
             CheckBaseFolder();
-            await CheckForRAvailability();
+            // The update check starts without waiting for R; the R check's errors reach the catch
+            // below once it ends.
+            var rAvailability = CheckForRAvailability();
+            CheckForUpdates();
+            await rAvailability;
         }
         catch (Exception ex)
         {
             DisplayAlert("Error", $"Error during initial checks: {ex.Message}. Program might not function as expected.", "OK");
         }
-
-        CheckForUpdates();
     }
 
     /// <summary>

@@ -130,7 +130,7 @@ namespace norbeLix.UI.Services
                 }
                 
                 // Check if value is in allowed list (case-insensitive)
-                bool isAllowed = allowedValues.Any(allowed => 
+                bool isAllowed = newValue.Length > 0 && allowedValues.Any(allowed => 
                     allowed.StartsWith(newValue, StringComparison.OrdinalIgnoreCase));
                 
                 if (isAllowed)
