@@ -11,7 +11,7 @@ public class RScriptExecutor : IRExecutor
     /// <summary>
     /// Empty until InitEnvironment succeeds; RunCommand refuses to start while it is empty.
     /// </summary>
-    private string RScriptPath = "";
+    private string _rInstallationFolder = "";
 
     /// <summary>
     /// Initializes the R environment.
@@ -22,10 +22,10 @@ public class RScriptExecutor : IRExecutor
     /// <exception cref="InvalidOperationException">Thrown when the R script fails to execute.</exception>
     public Task InitEnvironment()
     {
-        RScriptPath = RegistryUtil.GetRInstallationFolder();
+        _rInstallationFolder = RegistryUtil.GetRInstallationFolder();
         // The null check matters because the registry lookup's result is assigned straight into
         // this field.
-        if (RScriptPath == null || !RUtil.CheckRLocation(RScriptPath))
+        if (_rInstallationFolder == null || !RUtil.CheckRLocation(_rInstallationFolder))
         {
             throw new InvalidOperationException("RScript path is not valid or R is not installed.");
         }
@@ -45,7 +45,7 @@ public class RScriptExecutor : IRExecutor
     /// <returns>A task representing the asynchronous operation.</returns>
     public async Task RunCommand(string scriptPath, string[] arguments, Action<string>? onOutput = null, Action<string>? onError = null)
     {
-        if (string.IsNullOrEmpty(RScriptPath))
+        if (string.IsNullOrEmpty(_rInstallationFolder))
         {
             throw new InvalidOperationException("RScript path is not set.");
         }
@@ -66,7 +66,7 @@ public class RScriptExecutor : IRExecutor
         onOutput?.Invoke($"Executing R script: {scriptPath} with arguments: {argumentsString}");
         var startInfo = new ProcessStartInfo
         {
-            FileName = Path.Combine(RScriptPath, "bin", "Rscript.exe"),
+            FileName = Path.Combine(_rInstallationFolder, "bin", "Rscript.exe"),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
