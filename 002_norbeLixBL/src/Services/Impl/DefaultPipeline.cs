@@ -13,14 +13,14 @@ public class DefaultPipeline : IPipeline
     /// Every step runs this same R entry script; the step is chosen only by the --step argument
     /// built in GeneratePipelineParameters.
     /// </summary>
-    private readonly string rccScript = Path.Combine(AppContext.BaseDirectory, "Pipeline", "Entrypoint.R");
+    private readonly string _entrypointScript = Path.Combine(AppContext.BaseDirectory, "Pipeline", "Entrypoint.R");
     private const string _rccAnnotationFileName = "RCC_annotation.csv";
     private const string _sampleAnnotationFileName = "sample_annotation.csv";
     private const string _rlfAnnotationFileName = "RLF_annotation.csv";
     private const string _pipelineFileName = "pipeline.csv";
     private const string _setupLogFile = "studysetuplog.txt";
     private const string _pipelineLogFile = "pipelinelog.txt";
-    private const string _RCCFileList = "RCCFileList.txt";
+    private const string _rccFileListName = "RCCFileList.txt";
 
     private readonly SplunkLogger _logger = new SplunkLogger(
         "https://telemetry.example:443",
@@ -51,7 +51,7 @@ public class DefaultPipeline : IPipeline
     }
 
     /// <summary>
-    /// Handles on-time setup of the pipeline for a specific study.
+    /// Handles one-time setup of the pipeline for a specific study.
     /// </summary>
     /// <param name="studyName">The name of the study.</param>
     /// <param name="studyPath">The path to the study.</param>
@@ -130,7 +130,7 @@ public class DefaultPipeline : IPipeline
         // If the script exits non-zero, RunCommand throws here, so PushRLogs and Cleanup are
         // skipped and the temp file list stays until the next step deletes it.
         await _rExecutor!.RunCommand(
-            rccScript,
+            _entrypointScript,
             GeneratePipelineParameters("rcc"),
             output =>
             {
@@ -170,7 +170,7 @@ public class DefaultPipeline : IPipeline
         ValidateSetup();
 
         await _rExecutor!.RunCommand(
-            rccScript,
+            _entrypointScript,
             GeneratePipelineParameters("annotate"),
             output =>
             {
@@ -205,7 +205,7 @@ public class DefaultPipeline : IPipeline
         ValidateSetup();
 
         await _rExecutor!.RunCommand(
-            rccScript,
+            _entrypointScript,
             GeneratePipelineParameters("configure"),
             output =>
             {
@@ -239,7 +239,7 @@ public class DefaultPipeline : IPipeline
         ValidateSetup();
 
         await _rExecutor!.RunCommand(
-            rccScript,
+            _entrypointScript,
             GeneratePipelineParameters("finalize"),
             output =>
             {
@@ -299,18 +299,18 @@ public class DefaultPipeline : IPipeline
     {
         // The file list in the shared temp folder is named after the study ID, so two pipelines
         // running at once each keep their own list.
-        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_RCCFileList}");
+        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_rccFileListName}");
         if (File.Exists(rccPath))
         {
             File.Delete(rccPath);
         }
         // Paths are joined with commas, so an RCC path that itself contains a comma would be split
         // wrongly by the reader.
-        var rcc = string.Join(',', _rccFiles!.Select(s => s.ToString()));
+        var rcc = string.Join(',', _rccFiles!);
         File.WriteAllText(rccPath, rcc);
         // Only the first annotation file is passed; any others are ignored. An empty value is sent
         // when none exists.
-        var annotation = _annotationFiles?.FirstOrDefault()?.ToString() ?? string.Empty;
+        var annotation = _annotationFiles?.FirstOrDefault() ?? string.Empty;
         return [
             $"--step={step}",
             $"--rccFiles={rccPath}",
@@ -409,7 +409,7 @@ public class DefaultPipeline : IPipeline
     /// </summary>
     private void Cleanup()
     {
-        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_RCCFileList}");
+        var rccPath = Path.Combine(Path.GetTempPath(), $"{_studyId}_{_rccFileListName}");
         if (File.Exists(rccPath))
         {
             File.Delete(rccPath);
