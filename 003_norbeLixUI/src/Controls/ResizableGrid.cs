@@ -410,7 +410,7 @@ public class ResizableGrid : Grid
             entry.GestureRecognizers.Clear();
 
             var tapRecognizer = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
-            tapRecognizer.Tapped += (sender, e) => OnCellTapped(position, e as TappedEventArgs);
+            tapRecognizer.Tapped += (sender, e) => OnCellTapped(position, e);
             entry.GestureRecognizers.Add(tapRecognizer);
         }
         else if (cellView is Picker picker)
@@ -427,7 +427,7 @@ public class ResizableGrid : Grid
             picker.GestureRecognizers.Clear();
 
             var tapRecognizer = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
-            tapRecognizer.Tapped += (sender, e) => OnCellTapped(position, e as TappedEventArgs);
+            tapRecognizer.Tapped += (sender, e) => OnCellTapped(position, e);
             picker.GestureRecognizers.Add(tapRecognizer);
         }
 
@@ -449,8 +449,8 @@ public class ResizableGrid : Grid
 
             };
 
-            multiSelect.CellTapped -= (sender, e) => OnMultiSelectCellTapped(position, e as TappedEventArgs);
-            multiSelect.CellTapped += (sender, e) => OnMultiSelectCellTapped(position, e as TappedEventArgs);
+            multiSelect.CellTapped -= (sender, e) => OnMultiSelectCellTapped(position, e);
+            multiSelect.CellTapped += (sender, e) => OnMultiSelectCellTapped(position, e);
         }
         else if (cellView is NormalizationOptionsControl normalizationControl)
         {
@@ -465,8 +465,8 @@ public class ResizableGrid : Grid
             {
                 OnCellFocused(position);
             };
-            normalizationControl.CellTapped -= (sender, e) => OnCellTapped(position, e as EventArgs);
-            normalizationControl.CellTapped += (sender, e) => OnCellTapped(position, e as EventArgs);
+            normalizationControl.CellTapped -= (sender, e) => OnCellTapped(position, e);
+            normalizationControl.CellTapped += (sender, e) => OnCellTapped(position, e);
         }
         else
         {
