@@ -24,43 +24,43 @@ namespace norbeLix.UI.Components
         private DotNetObjectReference<RccEditor>? dotNetObjectRef = null;
         private const string TableElementId = "tabulator-table";
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "page");
-            __builder.OpenElement(2, "main");
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "container");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "page");
+            builder.OpenElement(2, "main");
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "container");
             if (isLoading)
             {
-                __builder.AddMarkupContent(5, "<div class=\"loading\"><p>Loading data...</p></div>");
+                builder.AddMarkupContent(5, "<div class=\"loading\"><p>Loading data...</p></div>");
             }
             else if (annotationData?.Count > 0)
             {
-                __builder.OpenElement(6, "div");
-                __builder.AddAttribute(7, "class", "data-display");
+                builder.OpenElement(6, "div");
+                builder.AddAttribute(7, "class", "data-display");
                 // This id must equal TableElementId, because every interop call finds the table by
                 // it. The element is rendered only when there are rows, which matches the row
                 // check in InitializeTabulator.
-                __builder.AddMarkupContent(8, "<div id=\"tabulator-table\" class=\"tabulator-table\" tabindex=\"0\"></div>");
+                builder.AddMarkupContent(8, "<div id=\"tabulator-table\" class=\"tabulator-table\" tabindex=\"0\"></div>");
                 if (!string.IsNullOrEmpty(statusMessage))
                 {
-                    __builder.OpenElement(9, "div");
-                    __builder.AddAttribute(10, "class", "status-message " + GetStatusMessageClass());
-                    __builder.OpenElement(11, "p");
-                    __builder.AddContent(12, statusMessage);
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.OpenElement(9, "div");
+                    builder.AddAttribute(10, "class", "status-message " + GetStatusMessageClass());
+                    builder.OpenElement(11, "p");
+                    builder.AddContent(12, statusMessage);
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
             else
             {
-                __builder.AddMarkupContent(13, "<div class=\"empty-state\"><p>Error: No data loaded!</p></div>");
+                builder.AddMarkupContent(13, "<div class=\"empty-state\"><p>Error: No data loaded!</p></div>");
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
 
         protected override void OnInitialized()
@@ -88,26 +88,19 @@ namespace norbeLix.UI.Components
         /// </summary>
         private string GetStatusMessageClass()
         {
-            string s;
             switch (statusMessageType)
             {
                 case "success":
-                    s = "success";
-                    break;
+                    return "success";
                 case "warning":
-                    s = "warning";
-                    break;
+                    return "warning";
                 case "error":
-                    s = "error";
-                    break;
+                    return "error";
                 case "info":
-                    s = "info";
-                    break;
+                    return "info";
                 default:
-                    s = "info";
-                    break;
+                    return "info";
             }
-            return s;
         }
 
         private void SetStatusMessage(string message, string type = "info")
@@ -120,11 +113,11 @@ namespace norbeLix.UI.Components
             // another message replaces them.
             if (type is not "error")
             {
-                Task.Delay(5000).ContinueWith(delegate
+                Task.Delay(5000).ContinueWith(_ =>
                 {
                     // The delay continuation runs off the renderer's dispatcher, so the field
                     // change and StateHasChanged are marshalled back through InvokeAsync.
-                    InvokeAsync(delegate
+                    InvokeAsync(() =>
                     {
                         // The message captured when the timer was set is compared with the current
                         // one, so a newer message set within the 5 seconds is not cleared by an
@@ -170,10 +163,7 @@ namespace norbeLix.UI.Components
             {
                 try
                 {
-                    IJSObjectReference module = await JSRuntime.InvokeAsync<IJSObjectReference>("import", new object[]
-                    {
-                        "./js/tabulator-interop.js"
-                    });
+                    IJSObjectReference module = await JSRuntime.InvokeAsync<IJSObjectReference>("import", "./js/tabulator-interop.js");
                     // The module must be assigned before InitializeTabulator runs, because that
                     // method does nothing while tabulatorModule is null.
                     tabulatorModule = module;
