@@ -46,7 +46,7 @@ public partial class PipelineEditorPopup : PopupPage
 
     private bool _isInitializing;
 
-    private BufferedObservableCollection<PipelineModuleRow> AnnotationData { get; set; }
+    private BufferedObservableCollection<PipelineModuleRow> PipelineData { get; set; }
 
     // Clipboard service
     private readonly GridClipboardService _clipboardService;
@@ -66,7 +66,7 @@ public partial class PipelineEditorPopup : PopupPage
         _analyteTypes = [];
         _loadRccOptions = [];
         _columnWidths = [];
-        AnnotationData = [];
+        PipelineData = [];
 
         var isDarkTheme = Application.Current?.RequestedTheme == AppTheme.Dark;
         Color ThemeColor(string lightKey, string darkKey) =>
@@ -265,7 +265,7 @@ public partial class PipelineEditorPopup : PopupPage
     {
         try
         {
-            AnnotationData.Clear();
+            PipelineData.Clear();
             var tempList = new BufferedObservableCollection<PipelineModuleRow>();
 
             foreach (var row in CsvUtil.ParsePipelineCsv(CsvUtil.LoadFile(filePath) ?? []))
@@ -274,8 +274,8 @@ public partial class PipelineEditorPopup : PopupPage
             }
 
             // The freshly parsed collection replaces the field, so earlier references to
-            // AnnotationData do not see the loaded rows.
-            AnnotationData = tempList;
+            // PipelineData do not see the loaded rows.
+            PipelineData = tempList;
             UpdateDataRows();
         }
         catch (Exception)
@@ -299,9 +299,9 @@ public partial class PipelineEditorPopup : PopupPage
 
         var currentTheme = Application.Current?.RequestedTheme ?? AppTheme.Light;
         
-        for (var rowIndex = 0; rowIndex < AnnotationData.Count; rowIndex++)
+        for (var rowIndex = 0; rowIndex < PipelineData.Count; rowIndex++)
         {
-            var row = AnnotationData[rowIndex];
+            var row = PipelineData[rowIndex];
             var currentRowIndex = rowIndex;
 
             AddSingleDataRow(currentRowIndex, row, dataContainer, currentTheme);
@@ -318,16 +318,16 @@ public partial class PipelineEditorPopup : PopupPage
         var currentTheme = Application.Current?.RequestedTheme ?? AppTheme.Light;
         
         // drop the surplus rows first; the remaining ones are shifted up
-        while (dataContainer.Children.Count > AnnotationData.Count)
+        while (dataContainer.Children.Count > PipelineData.Count)
             dataContainer.Children.RemoveAt(rowId);
         
         // Each pass removes the view at rowId and appends a fresh one at the end. After Count −
         // rowId passes, every row from rowId on has been rebuilt in order with its new index. This
-        // requires the container to hold exactly AnnotationData.Count rows when the loop starts.
-        for (var rowIndex = rowId; rowIndex < AnnotationData.Count; rowIndex++)
+        // requires the container to hold exactly PipelineData.Count rows when the loop starts.
+        for (var rowIndex = rowId; rowIndex < PipelineData.Count; rowIndex++)
         {
             dataContainer.Children.RemoveAt(rowId);
-            var row = AnnotationData[rowIndex];
+            var row = PipelineData[rowIndex];
             var currentRowIndex = rowIndex;
 
             AddSingleDataRow(currentRowIndex, row, dataContainer, currentTheme);
@@ -371,10 +371,10 @@ public partial class PipelineEditorPopup : PopupPage
             case 6 or 7: // PlotSize (entry)
                 var setter = colIndex == 6 ? (Action<string>)(value => { row.PlotWidthFactor = value; }) : 
                     value => { row.PlotHeightFactor = value; };
-                var value1 = colIndex == 6 ? row.PlotWidthFactor : row.PlotHeightFactor;
+                var plotFactor = colIndex == 6 ? row.PlotWidthFactor : row.PlotHeightFactor;
                 // The numeric validator accepts 0.1 to 20. The getter rereads the current row
                 // value, so it reflects edits made after this cell was built.
-                return CreateStandardEntry(value1, _textColor, isReadOnly, "", 12, _isInitializing,
+                return CreateStandardEntry(plotFactor, _textColor, isReadOnly, "", 12, _isInitializing,
                     CreateRangedNumericValidator(
                         () => colIndex == 6 ? row.PlotWidthFactor ?? "" : row.PlotHeightFactor ?? "",
                         setter, 0.1, 20, true, HeaderGrid, FindCellPositionByControl));
@@ -486,7 +486,7 @@ public partial class PipelineEditorPopup : PopupPage
             // The header row joins the column names.
             var lines = new List<string> { string.Join(",", _columnNames) };
 
-            foreach (var row in AnnotationData)
+            foreach (var row in PipelineData)
             {
                 var values = new List<string>();
 
@@ -532,7 +532,7 @@ public partial class PipelineEditorPopup : PopupPage
 
     private bool ValidateValidPlotSizes()
     {
-        var invalidRows = AnnotationData
+        var invalidRows = PipelineData
             .Where(row =>
             {
                 // A row is invalid if either factor is blank, fails invariant-culture parsing, is
@@ -562,9 +562,9 @@ public partial class PipelineEditorPopup : PopupPage
         
         // check for missing names
         var missingRows = new List<int>();
-        for (var row = 0; row < AnnotationData.Count; row++)
+        for (var row = 0; row < PipelineData.Count; row++)
         {
-            if (string.IsNullOrWhiteSpace(AnnotationData[row].Name))
+            if (string.IsNullOrWhiteSpace(PipelineData[row].Name))
                 missingRows.Add(row + 1);
         }
 
@@ -578,17 +578,17 @@ public partial class PipelineEditorPopup : PopupPage
         }
 
         // check for duplicates (case-insensitive, trimmed)
-        var annotationNameDuplicates = AnnotationData
+        var nameDuplicates = PipelineData
             .Select((row, index) => new { Name = row.Name?.Trim(), RowIndex = index + 1 })
             .Where(item => !string.IsNullOrWhiteSpace(item.Name))
             .GroupBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
             .Where(group => group.Count() > 1)
             .ToList();
         
-        if (annotationNameDuplicates.Count > 0)
+        if (nameDuplicates.Count > 0)
         {
             var duplicateDetails = new List<string>();
-            foreach (var group in annotationNameDuplicates)
+            foreach (var group in nameDuplicates)
             {
                 var rowNumbers = string.Join(", ", group.Select(item => item.RowIndex));
                 duplicateDetails.Add($"'{group.Key}' (rows {rowNumbers})");
@@ -673,9 +673,9 @@ public partial class PipelineEditorPopup : PopupPage
     private void OnCellValueChanged(object sender, CellValueChangedEventArgs e)
     {
         // Update the data model
-        if (e.Position.Row >= 0 && e.Position.Row < AnnotationData.Count)
+        if (e.Position.Row >= 0 && e.Position.Row < PipelineData.Count)
         {
-            var row = AnnotationData[e.Position.Row];
+            var row = PipelineData[e.Position.Row];
             switch (e.Position.Column)
             {
                 case 0: // Module
@@ -734,7 +734,7 @@ public partial class PipelineEditorPopup : PopupPage
         {
             // columnIndex indexes the eight-entry header list, so it must be in the range 0–7.
             var columnName = _headerTexts[columnIndex];
-            var cellCount = AnnotationData.Count;
+            var cellCount = PipelineData.Count;
             statusLabel.Text = $"Selected column: {columnName} ({cellCount} cells)";
         }
     }
@@ -765,7 +765,7 @@ public partial class PipelineEditorPopup : PopupPage
     {
         try
         {
-            if (AnnotationData.Count == 0) return;
+            if (PipelineData.Count == 0) return;
 
             HeaderGrid.SelectAll();
         }
@@ -818,7 +818,7 @@ public partial class PipelineEditorPopup : PopupPage
             var newRow = new PipelineModuleRow  // "Module", "Name", "Variables", "SampleSubset", "ModuleSpecific", "PlotType", "PlotWidthFactor", "PlotHeightFactor"
             {
                 Module = "Heatmap",
-                Name = $"Row{AnnotationData.Count}",
+                Name = $"Row{PipelineData.Count}",
                 Variables = "",
                 SampleSubset = "",
                 ModuleSpecific = "",
@@ -827,9 +827,9 @@ public partial class PipelineEditorPopup : PopupPage
                 PlotHeightFactor = ""
             };
 
-            AnnotationData.Add(newRow);
-            AddSingleDataRow(AnnotationData.Count - 1, newRow);
-            SetTemporaryStatusText($"Added new row. Total: {AnnotationData.Count} rows", 2000);
+            PipelineData.Add(newRow);
+            AddSingleDataRow(PipelineData.Count - 1, newRow);
+            SetTemporaryStatusText($"Added new row. Total: {PipelineData.Count} rows", 2000);
         }
         catch (Exception)
         {
@@ -888,7 +888,7 @@ public partial class PipelineEditorPopup : PopupPage
     {
         try
         {
-            if (AnnotationData.Count == 0)
+            if (PipelineData.Count == 0)
             {
                 SetTemporaryStatusText("No rows to remove", 2000);
                 return;
@@ -908,10 +908,10 @@ public partial class PipelineEditorPopup : PopupPage
             var removableIndices = new List<int>();
             foreach (var row in selectedRows)
             {
-                if (row < 0 || row >= AnnotationData.Count)
+                if (row < 0 || row >= PipelineData.Count)
                     continue;
 
-                var module = AnnotationData[row];
+                var module = PipelineData[row];
                 if (_protectedModules.Contains(module.Module ?? string.Empty))
                     protectedIndices.Add(row);
                 else
@@ -921,7 +921,7 @@ public partial class PipelineEditorPopup : PopupPage
             if (protectedIndices.Count > 0)
             {
                 var protectedModules = string.Join(", ",
-                    protectedIndices.Select(idx => AnnotationData[idx].Module).Distinct());
+                    protectedIndices.Select(idx => PipelineData[idx].Module).Distinct());
                 if (removableIndices.Count == 0)
                 {
                     SetTemporaryStatusText($"Cannot remove protected modules: {protectedModules}", 3000);
@@ -938,7 +938,7 @@ public partial class PipelineEditorPopup : PopupPage
                 HeaderGrid?.ClearSelection();
                 if (protectedIndices.Count == 0)
                 {
-                    SetTemporaryStatusText($"Removed {removableIndices.Count} row(s). Total: {AnnotationData.Count} rows", 2000);
+                    SetTemporaryStatusText($"Removed {removableIndices.Count} row(s). Total: {PipelineData.Count} rows", 2000);
                 }
             }
             else if (protectedIndices.Count == 0)
@@ -963,14 +963,14 @@ public partial class PipelineEditorPopup : PopupPage
         // first keeps the lower indices valid.
         foreach (var rowIndex in rowIndicesToRemove)
         {
-            if (rowIndex < 0 || rowIndex >= AnnotationData.Count)
+            if (rowIndex < 0 || rowIndex >= PipelineData.Count)
                 continue;
-            AnnotationData.RemoveAt(rowIndex);
+            PipelineData.RemoveAt(rowIndex);
         }
-        HeaderGrid?.RemoveRowsFrom(AnnotationData.Count);
+        HeaderGrid?.RemoveRowsFrom(PipelineData.Count);
 
         // remove rows
-        if (rowIndicesToRemove.Count > AnnotationData.Count * 0.3)
+        if (rowIndicesToRemove.Count > PipelineData.Count * 0.3)
         {
             UpdateDataRows();
         }
@@ -1054,8 +1054,7 @@ public partial class PipelineEditorPopup : PopupPage
 
                 if (containerWidth > 0)
                 {
-                    var containerWidth1 = containerWidth - 100;
-                    return Math.Max(400, containerWidth1);
+                    return Math.Max(400, containerWidth - 100);
                 }
             }
 
@@ -1074,7 +1073,7 @@ public partial class PipelineEditorPopup : PopupPage
         try
         {
             // Resizing is ignored during initialisation and while the table is empty.
-            if (_isInitializing || AnnotationData.Count == 0 || HeaderGrid == null)
+            if (_isInitializing || PipelineData.Count == 0 || HeaderGrid == null)
                 return;
 
             var oldWidths = _columnWidths.ToList();
