@@ -519,7 +519,7 @@ public partial class MainPage : ContentPage
         await _executor.InitEnvironment();
         _pipeline.SetRExecutor(_executor);
     }
-    #endregion UI Events
+    #endregion Events
 
     #region Overrides
 #if WINDOWS
@@ -1408,7 +1408,7 @@ public partial class MainPage : ContentPage
         if (_currentPipelineStep == EPipelineStep.None)
             throw new InvalidOperationException("No current pipeline step set.");
 
-        string? outputFileItem = null;
+        string? outputFilePath = null;
 
         runningStudyPopup = new RunningStudyPopup(Path.Join(RegistryUtil.GetBaseStudyFolder(), CurrentStudyName.Text, Enum.GetName(_currentPipelineStep) + ".log"));
 
@@ -1421,7 +1421,7 @@ public partial class MainPage : ContentPage
                 // Wait for the popup to be entirely loaded - otherwise we're trying to set a message on a missing popup
                 await Task.Delay(500);
 
-                outputFileItem = await _pipeline.DoAction(
+                outputFilePath = await _pipeline.DoAction(
                     _currentPipelineStep,
                     output => MainThread.BeginInvokeOnMainThread(() => runningStudyPopup.AddLog(output)),
                     error => MainThread.BeginInvokeOnMainThread(() => runningStudyPopup.AddLog("Error: " + error)));
@@ -1435,11 +1435,11 @@ public partial class MainPage : ContentPage
             {
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
-                    if (outputFileItem == null)
+                    if (outputFilePath == null)
                         runningStudyPopup.EnableCloseButton();
                     runningStudyPopup.FinishRun();
                     
-                    if (outputFileItem != null)
+                    if (outputFilePath != null)
                     {
                         await runningStudyPopup.GoToNextStep();
                         // Waiter to allow the user to see the completion results
