@@ -21,7 +21,7 @@ public partial class UpdaterPopup
     private readonly UpdateInfo _updateInfo;
     private readonly string _currentVersion;
 
-    private CancellationTokenSource? _downloadCancellationToken;
+    private CancellationTokenSource? _downloadCancellationSource;
     private bool _isDownloading = false;
 
     public UpdaterPopup(IUpdateService updateService, UpdateInfo updateInfo, string currentVersion)
@@ -81,9 +81,9 @@ public partial class UpdaterPopup
 
     private void OnCancelDownloadClicked(object sender, EventArgs e)
     {
-        if (_isDownloading && _downloadCancellationToken != null)
+        if (_isDownloading && _downloadCancellationSource != null)
         {
-            _downloadCancellationToken.Cancel();
+            _downloadCancellationSource.Cancel();
         }
     }
 
@@ -109,7 +109,7 @@ public partial class UpdaterPopup
                 _isDownloading = true;
                 // A new source for each attempt; the finally block disposes it so a later cancel
                 // click does nothing.
-                _downloadCancellationToken = new CancellationTokenSource();
+                _downloadCancellationSource = new CancellationTokenSource();
 
                 // Hide buttons, show progress
                 ButtonSection.IsVisible = false;
@@ -128,12 +128,12 @@ public partial class UpdaterPopup
                     _updateInfo.DownloadUrl,
                     filePath,
                     progress,
-                    _downloadCancellationToken.Token
+                    _downloadCancellationSource.Token
                 );
 
                 // A cancellation that arrives after a successful download still counts as
                 // cancelled, and nothing is installed.
-                if (success && !_downloadCancellationToken.Token.IsCancellationRequested)
+                if (success && !_downloadCancellationSource.Token.IsCancellationRequested)
                 {
                     // Update UI to show completion
                     ProgressLabel.Text = "Download completed! Installing (application will terminate shortly)...";
@@ -145,7 +145,7 @@ public partial class UpdaterPopup
                     _tcs.TrySetResult(EUpdateAction.UpdateNow);
                     ClosePopup();
                 }
-                else if (_downloadCancellationToken.Token.IsCancellationRequested)
+                else if (_downloadCancellationSource.Token.IsCancellationRequested)
                 {
                     ProgressLabel.Text = "Download cancelled";
                     // The delay keeps the message visible before the layout is reset.
@@ -178,8 +178,8 @@ public partial class UpdaterPopup
         finally
         {
             _isDownloading = false;
-            _downloadCancellationToken?.Dispose();
-            _downloadCancellationToken = null;
+            _downloadCancellationSource?.Dispose();
+            _downloadCancellationSource = null;
         }
     }
 
