@@ -429,7 +429,7 @@ public class MultiSelectDropdown : ContentView
 
             // Keeps 6 DIPs from both sides. Math.Max is applied last, so on a screen narrower than
             // the popup the left margin wins.
-            double targetX_clamped = Math.Max(6.0, Math.Min(targetX, screenW - popupW - 6.0));
+            double clampedX = Math.Max(6.0, Math.Min(targetX, screenW - popupW - 6.0));
             // A below placement that runs off the bottom slides up, but not past the top margin.
             if (!fitsAbove && (targetY + popupH > screenH - 6.0))
             {
@@ -440,15 +440,12 @@ public class MultiSelectDropdown : ContentView
                 targetY = 6.0;
             }
 
-            double relativeX = targetX_clamped;
-            double relativeY = targetY;
-
             // The popup gets a new list holding the same MultiSelectItem objects.
             var selectionPopup = new MultiSelectPopup(
                 _selectableItems.ToList(),
                 Placeholder ?? "Select items...",
-                relativeX,
-                relativeY);
+                clampedX,
+                targetY);
 
             // Each popup is a new instance, so each gets its own subscription.
             selectionPopup.SelectionChanged += OnPopupSelectionChanged;
