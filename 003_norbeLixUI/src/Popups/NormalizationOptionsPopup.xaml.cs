@@ -92,11 +92,11 @@ public partial class NormalizationOptionsPopup : PopupPage
             ProteinQ9Radio.IsChecked = true;
         else if (ProteinOptionsSection.IsVisible)
             ProteinIggAdaptiveRadio.IsChecked = true;   // sensible default
-            if (settings.ContainsKey("protein_estimate_background_by_batch"))
-                ProteinEstimateBackgroundByBatchCheckBox.IsChecked = true;
+        if (settings.ContainsKey("protein_estimate_background_by_batch"))
+            ProteinEstimateBackgroundByBatchCheckBox.IsChecked = true;
 
-            if (settings.ContainsKey("protein_center_by_batch"))
-                ProteinCenterByBatchCheckBox.IsChecked = true;
+        if (settings.ContainsKey("protein_center_by_batch"))
+            ProteinCenterByBatchCheckBox.IsChecked = true;
 
         // miRNA
         if (settings.ContainsKey("miRNA_ligation"))
