@@ -23,8 +23,8 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
     private IJSObjectReference? tabulatorModule;
     private DotNetObjectReference<AnnotationEditor>? dotNetObjectRef;
     
-    // Known annotation rows for display name mapping
-    private static readonly Dictionary<string, string> _knownRows = new()
+    // Known annotation columns for display name mapping
+    private static readonly Dictionary<string, string> _knownColumns = new()
     {
         { "unique_id", "Unique ID" },
         { "display_id", "Display ID" },
@@ -1018,11 +1018,11 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
     /// </summary>
     private string GetDisplayColumnName(string originalColumnName)
     {
-        return _knownRows.TryGetValue(originalColumnName.ToLower(), out var displayName) ? displayName : originalColumnName;
+        return _knownColumns.TryGetValue(originalColumnName.ToLower(), out var displayName) ? displayName : originalColumnName;
     }
 
     /// <summary>
-    /// Reverse lookup over _knownRows by display text, ignoring case: "display id" gives
+    /// Reverse lookup over _knownColumns by display text, ignoring case: "display id" gives
     /// "display_id". Unmatched names come back unchanged, so custom columns and raw keys map to
     /// themselves. A miss yields the default pair, whose Key is null, which is why the empty check
     /// is needed.
@@ -1030,7 +1030,7 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
     private string GetOriginalColumnName(string displayName)
     {
         // Find the original name that maps to this display name
-        var originalName = _knownRows.FirstOrDefault(x => 
+        var originalName = _knownColumns.FirstOrDefault(x => 
             string.Equals(x.Value, displayName, StringComparison.CurrentCultureIgnoreCase)).Key;
         
         return !string.IsNullOrEmpty(originalName) ? originalName : displayName;

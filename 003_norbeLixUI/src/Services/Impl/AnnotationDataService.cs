@@ -37,7 +37,7 @@ public class AnnotationDataService : IAnnotationDataService
     /// Maps original CSV column names to display names. Values must stay unique, because saving
     /// maps a display name back to its key by searching values.
     /// </summary>
-    static readonly Dictionary<string, string> _knownRows = new()
+    static readonly Dictionary<string, string> _knownColumns = new()
     {
         { "unique_id", "Unique ID" },
         { "display_id", "Display ID" },
@@ -515,7 +515,7 @@ public class AnnotationDataService : IAnnotationDataService
     }
     private string GetDisplayColumnName(string originalColumnName)
     {
-        return _knownRows.TryGetValue(originalColumnName, out var knownRow) ? knownRow : originalColumnName;
+        return _knownColumns.TryGetValue(originalColumnName, out var displayName) ? displayName : originalColumnName;
     }
 
     private List<string> CreateDisplayHeaders(List<string> originalHeaders)
@@ -527,7 +527,7 @@ public class AnnotationDataService : IAnnotationDataService
     {
         // Reverse lookup by value. Names not in the map pass through, so custom columns save under
         // their own names.
-        return _knownRows.FirstOrDefault(x => x.Value == displayName).Key ?? displayName;
+        return _knownColumns.FirstOrDefault(x => x.Value == displayName).Key ?? displayName;
     }
 
     
