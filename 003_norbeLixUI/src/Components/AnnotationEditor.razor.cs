@@ -109,7 +109,7 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
         AnnotationDataService.ColumnRenameRequested += OnColumnRenameRequested;
         AnnotationDataService.GetSelectedColumnNameRequested += OnGetSelectedColumnNameRequested;
         AnnotationDataService.GetSelectedColumnIndexRequested += OnGetSelectedColumnIndexRequested;
-        AnnotationDataService.GetColumnIsCustomRequested += GetColumnIsCustomRequested;
+        AnnotationDataService.GetColumnIsCustomRequested += OnGetColumnIsCustomRequested;
         AnnotationDataService.DisposeTableServiceRequested += OnDisposeRequested;
 
         // Load initial data
@@ -910,7 +910,7 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
         }
     }
 
-    private async void GetColumnIsCustomRequested(object? sender, GetColumnIsCustomRequestEventArgs e)
+    private async void OnGetColumnIsCustomRequested(object? sender, GetColumnIsCustomRequestEventArgs e)
     {
         try
         {
@@ -1182,7 +1182,7 @@ public class AnnotationEditor : LayoutComponentBase, IAsyncDisposable
         AnnotationDataService.ColumnRenameRequested -= OnColumnRenameRequested;
         AnnotationDataService.GetSelectedColumnNameRequested -= OnGetSelectedColumnNameRequested;
         AnnotationDataService.GetSelectedColumnIndexRequested -= OnGetSelectedColumnIndexRequested;
-        AnnotationDataService.GetColumnIsCustomRequested -= GetColumnIsCustomRequested;        
+        AnnotationDataService.GetColumnIsCustomRequested -= OnGetColumnIsCustomRequested;        
         AnnotationDataService.DisposeTableServiceRequested -= OnDisposeRequested;
 
         // Clean up JavaScript references
